@@ -395,7 +395,7 @@ namespace CinemaMod
                 return;
             }
             Plugin.Log.LogInfo("Link downloaded: " + file);
-            CinemaScreen.ListVideos(refresh: true);
+            CinemaScreen.ListVideos(forceRefresh: true);
             // Refresh the list, tell the other players about the new file, then start it.
             CinemaTransfer.BroadcastCatalog();
             CinemaNet.ServerSetState(hall, file, true, 0);

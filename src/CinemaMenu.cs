@@ -254,7 +254,7 @@ namespace CinemaMod
             GUILayout.EndArea();
         }
 
-        private static string Format(double t)
+        internal static string Format(double t)
         {
             // Negative positions show as 0:00; 65 s gives "1:05" and 3725 s gives "1:02:05".
             var ts = TimeSpan.FromSeconds(Math.Max(0, t));

@@ -157,3 +157,18 @@ namespace CinemaMod
         }
     }
 }
+
+namespace CinemaMod
+{
+    /// <summary>Sent as one byte in requests.</summary>
+    internal enum CinemaAction : byte
+    {
+        Sync,
+        Play,
+        Url,
+        Pause,
+        Resume,
+        Stop,
+        Seek
+    }
+}
