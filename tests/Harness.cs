@@ -42,11 +42,20 @@ namespace CinemaMod.Tests
             return port;
         }
 
-        public Game(string root = null, params string[] args)
+        public Game(string root = null, params string[] args) : this(root, args, null) { }
+
+        /// <summary>A game with a PATH of its own.</summary>
+        public static Game WithPath(string path, string root = null) => new Game(root, new string[0], path);
+
+        Game(string root, string[] args, string path)
         {
             Root = root ?? NewRoot();
             var dll = Path.Combine(AppContext.BaseDirectory, "Example.dll");
-            var psi = new ProcessStartInfo("dotnet") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            var dotnet = Environment.GetEnvironmentVariable("DOTNET_HOST_PATH") ?? "dotnet";
+            var psi = new ProcessStartInfo(dotnet) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false };
+            if (path != null) psi.Environment["PATH"] = path;
+            // A game of its own gets a free port, so no two runs meet.
+            if (!args.Contains("--port")) args = args.Concat(new[] { "--port", FreePort().ToString() }).ToArray();
             foreach (var a in new[] { dll, "--root", Root }.Concat(args)) psi.ArgumentList.Add(a);
             _process = Process.Start(psi);
             _process.OutputDataReceived += (_, e) => { if (e.Data != null) _lines.Add(e.Data); };
