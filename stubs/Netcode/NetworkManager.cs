@@ -108,8 +108,6 @@ namespace Unity.Netcode
         public static NetworkManager Singleton { get; private set; }
         public CustomMessagingManager CustomMessagingManager { get; }
         public bool IsServer { get; private set; }
-        public bool IsHost { get; private set; }
-        public bool IsClient { get; private set; }
         public bool IsListening { get; private set; }
         public ulong LocalClientId { get; private set; }
         public IReadOnlyList<ulong> ConnectedClientsIds => _ids;
@@ -198,7 +196,7 @@ namespace Unity.Netcode
             // Frames still queued, and the closing sockets' own reports, stay in the old queue.
             _queue = new ConcurrentQueue<Incoming>();
             _ids = Array.Empty<ulong>();
-            IsServer = IsHost = IsClient = IsListening = false;
+            IsServer = IsListening = false;
             LocalClientId = 0;
         }
 
@@ -256,8 +254,8 @@ namespace Unity.Netcode
             _clock.Restart();
             _clockOffset = hostTime;
             _nextObjectId = 1;
-            IsServer = IsHost = server;
-            IsClient = IsListening = true;
+            IsServer = server;
+            IsListening = true;
             LocalClientId = localId;
             _ids = ids;
         }

@@ -54,7 +54,5 @@ namespace Unity.Netcode
 
         // With no network every object belongs to the local player, as on a host.
         public bool IsOwner => OwnerClientId == (NetworkManager.Singleton?.LocalClientId ?? NetworkManager.ServerClientId);
-        public bool IsServer => NetworkManager.Singleton != null && NetworkManager.Singleton.IsServer;
-        public bool IsHost => NetworkManager.Singleton != null && NetworkManager.Singleton.IsHost;
     }
 }

@@ -79,10 +79,6 @@ namespace UnityEngine
             return c;
         }
 
-        internal static void StopCoroutines(MonoBehaviour owner)
-        {
-            foreach (var c in Routines) if (c.owner == owner) c.done = true;
-        }
     }
 
     public class YieldInstruction { }
@@ -207,12 +203,6 @@ namespace UnityEngine.SceneManagement
         {
             if (_active.data == null) _active = CreateScene("SampleScene");
             return _active;
-        }
-
-        public static bool SetActiveScene(Scene scene)
-        {
-            _active = scene;
-            return true;
         }
 
         public static Scene GetSceneByName(string name) =>

@@ -53,7 +53,6 @@ namespace UnityEngine
         public GUIStyle label { get; set; } = new() { wordWrap = true, richText = true };
         public GUIStyle button { get; set; } = new() { alignment = TextAnchor.MiddleCenter };
         public GUIStyle box { get; set; } = new() { alignment = TextAnchor.UpperCenter };
-        public GUIStyle textField { get; set; } = new();
     }
 
     public class GUIContent
@@ -189,17 +188,11 @@ namespace UnityEngine
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.RecordLayout("Label", text ?? "");
 
-        public static void Label(string text, params GUILayoutOption[] options) =>
-            Label(text, GUI.skin.label, options);
-
         public static bool Button(string text, GUIStyle style, params GUILayoutOption[] options)
         {
             GUI.RecordLayout("Button", text ?? "");
             return GUI.TakeClick(text ?? "");
         }
-
-        public static bool Button(string text, params GUILayoutOption[] options) =>
-            Button(text, GUI.skin.button, options);
 
         public static string TextField(string text, params GUILayoutOption[] options)
         {

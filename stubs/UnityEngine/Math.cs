@@ -93,8 +93,6 @@ namespace UnityEngine
             return new Quaternion(axis.x * s, axis.y * s, axis.z * s, MathF.Cos(h));
         }
 
-        public static Quaternion AngleAxis(float degrees, Vector3 axis) => Axis(axis.normalized, degrees);
-
         // The engine turns about z, then x, then y.
         public static Quaternion Euler(float x, float y, float z) =>
             Axis(Vector3.up, y) * Axis(Vector3.right, x) * Axis(Vector3.forward, z);
@@ -246,11 +244,6 @@ namespace UnityEngine
             m10 * p.x + m11 * p.y + m12 * p.z + m13,
             m20 * p.x + m21 * p.y + m22 * p.z + m23);
 
-        public Vector3 MultiplyVector(Vector3 v) => new(
-            m00 * v.x + m01 * v.y + m02 * v.z,
-            m10 * v.x + m11 * v.y + m12 * v.z,
-            m20 * v.x + m21 * v.y + m22 * v.z);
-
         // Gauss-Jordan elimination; a singular matrix gives zero.
         public Matrix4x4 inverse
         {
@@ -306,7 +299,6 @@ namespace UnityEngine
             MathF.Abs(b - a) < MathF.Max(1e-6f * MathF.Max(MathF.Abs(a), MathF.Abs(b)), float.Epsilon * 8);
         public static int RoundToInt(float v) => (int)MathF.Round(v, MidpointRounding.ToEven);
         public static int CeilToInt(float v) => (int)MathF.Ceiling(v);
-        public static int FloorToInt(float v) => (int)MathF.Floor(v);
         public static float Sqrt(float v) => MathF.Sqrt(v);
         public static float Sin(float v) => MathF.Sin(v);
         public static float Cos(float v) => MathF.Cos(v);
@@ -364,9 +356,7 @@ namespace UnityEngine
     {
         public Vector3 center, extents;
         public Bounds(Vector3 center, Vector3 size) { this.center = center; extents = size / 2f; }
-        public Vector3 size => extents * 2f;
         public Vector3 min => center - extents;
-        public Vector3 max => center + extents;
     }
 
     public struct Rect
@@ -381,6 +371,5 @@ namespace UnityEngine
         static readonly System.Random Rng = new();
         public static float Range(float min, float max) => min + (float)Rng.NextDouble() * (max - min);
         public static int Range(int min, int max) => max <= min ? min : Rng.Next(min, max);
-        public static float value => (float)Rng.NextDouble();
     }
 }

@@ -59,7 +59,6 @@ namespace UnityEngine
     public class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; } = true;
-        public void Play() => isPlaying = true;
         public void Stop(bool withChildren, ParticleSystemStopBehavior behavior) => isPlaying = false;
     }
 }

@@ -335,7 +335,6 @@ namespace UnityEngine
     public class MonoBehaviour : Behaviour
     {
         public Coroutine StartCoroutine(IEnumerator routine) => EngineLoop.StartCoroutine(this, routine);
-        public void StopAllCoroutines() => EngineLoop.StopCoroutines(this);
     }
 
     public class UnityException : Exception

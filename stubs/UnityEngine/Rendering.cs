@@ -138,7 +138,6 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        public bool IsCreated() => _created;
         bool _created;
         public bool Create() => _created = true;
         public void Release() => _created = false;
@@ -181,7 +180,6 @@ namespace UnityEngine
     public class MeshFilter : Component
     {
         public Mesh sharedMesh { get; set; }
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
     }
 
     public struct CombineInstance
@@ -201,7 +199,6 @@ namespace UnityEngine
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
         public Vector3[] normals { get; private set; } = Array.Empty<Vector3>();
         public Bounds bounds { get; private set; }
-        public int vertexCount => _vertices.Length;
 
         public void SetVertices(List<Vector3> v) => _vertices = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => _triangles = t.ToArray();
