@@ -98,12 +98,9 @@ namespace BepInEx.Logging
             catch (IOException) { }
         }
 
-        public void LogFatal(object data) => Log(LogLevel.Fatal, data);
         public void LogError(object data) => Log(LogLevel.Error, data);
         public void LogWarning(object data) => Log(LogLevel.Warning, data);
-        public void LogMessage(object data) => Log(LogLevel.Message, data);
         public void LogInfo(object data) => Log(LogLevel.Info, data);
-        public void LogDebug(object data) => Log(LogLevel.Debug, data);
     }
 }
 
@@ -131,7 +128,6 @@ namespace BepInEx.Configuration
         readonly ConfigFile _file;
         T _value;
         public T DefaultValue { get; }
-        public event EventHandler SettingChanged;
 
         internal ConfigEntry(ConfigFile file, ConfigDefinition definition, T defaultValue, string description)
         {
@@ -149,7 +145,6 @@ namespace BepInEx.Configuration
                 if (Equals(_value, value)) return;
                 _value = value;
                 _file.Save();
-                SettingChanged?.Invoke(this, EventArgs.Empty);
             }
         }
 
@@ -169,8 +164,6 @@ namespace BepInEx.Configuration
         readonly BepInPlugin _owner;
         readonly List<ConfigEntryBase> _entries = new();
         readonly Dictionary<(string, string), string> _read = new();
-
-        public string ConfigFilePath => _path;
 
         public ConfigFile(string path, BepInPlugin owner)
         {

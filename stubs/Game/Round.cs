@@ -21,9 +21,9 @@ public class GameNetworkManager : MonoBehaviour
 }
 
 public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
-public class RandomWeatherWithVariables { public LevelWeatherType weatherType; }
-public class SpawnableEnemyWithRarity { public int rarity; }
-public class SpawnableItemWithRarity { public Item spawnableItem; public int rarity; }
+public class RandomWeatherWithVariables { }
+public class SpawnableEnemyWithRarity { }
+public class SpawnableItemWithRarity { }
 
 public class SelectableLevel : ScriptableObject
 {

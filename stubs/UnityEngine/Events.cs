@@ -9,7 +9,6 @@ namespace UnityEngine.Events
     {
         readonly List<UnityAction<T0>> _listeners = new();
         public void AddListener(UnityAction<T0> call) => _listeners.Add(call);
-        public void RemoveAllListeners() => _listeners.Clear();
         public void Invoke(T0 arg0)
         {
             foreach (var l in _listeners.ToArray()) l(arg0);

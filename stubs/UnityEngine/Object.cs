@@ -135,7 +135,6 @@ namespace UnityEngine
 
         public GameObject gameObject => this;
         public Scene scene => transform.root.gameObject.sceneInternal;
-        public bool activeSelf => _activeSelf;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
         public void SetActive(bool value)

@@ -62,7 +62,6 @@ namespace UnityEngine
         public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetFloat(string n, float f) { if (HasProperty(n)) _props[n] = f; }
         public string[] GetTexturePropertyNames() => shader.textures.ToArray();
-        public void EnableKeyword(string k) => _keywords.Add(k);
         public void DisableKeyword(string k) => _keywords.Remove(k);
     }
 
@@ -186,7 +185,6 @@ namespace UnityEngine
     {
         public Mesh mesh;
         public Matrix4x4 transform;
-        public int subMeshIndex;
     }
 
     public sealed class Mesh : Object
