@@ -98,7 +98,6 @@ static class Ship
     {
         var p = new GameObject("Player" + slot).AddComponent<PlayerControllerB>();
         p.playerClientId = (ulong)slot;
-        p.playerUsername = "Player #" + slot;
         p.transform.position = at;
         p.quickMenuManager = p.gameObject.AddComponent<QuickMenuManager>();
         p.thisPlayerModel = Child(p.transform, "ScavengerModel", Vector3.zero).gameObject.AddComponent<SkinnedMeshRenderer>();

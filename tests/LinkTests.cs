@@ -150,19 +150,11 @@ namespace CinemaMod.Tests
             game.Until(l => l == "TIP Cinema: yt-dlp failed (code 0). See the BepInEx log.", 20);
         }
 
+        // The branches no run above reaches: a link that can't be parsed, and one with only a host.
         [Fact]
         public void LinkRules()
         {
-            Assert.True(CinemaLinks.IsUrl("HTTPS://example.org/a"));
-            Assert.False(CinemaLinks.IsUrl("ftp://example.org/a.mp4"));
-            Assert.False(CinemaLinks.IsUrl("movie.mp4"));
-
-            Assert.True(CinemaLinks.IsDirectMedia("http://h/v/Film.WEBM?x=1"));
-            Assert.False(CinemaLinks.IsDirectMedia("http://h/watch?v=a.mp4"));
             Assert.False(CinemaLinks.IsDirectMedia("not a link.mp4"));
-
-            Assert.Equal("movie.mp4", CinemaLinks.Display("movie.mp4"));
-            Assert.Equal("clip.mp4 (h.example)", CinemaLinks.Display("https://h.example/x/clip.mp4"));
             Assert.Equal("h.example", CinemaLinks.Display("https://h.example/"));
         }
     }

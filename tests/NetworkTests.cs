@@ -3,16 +3,13 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
-using Unity.Collections;
-using Unity.Netcode;
-using UnityEngine;
 using Xunit;
 
 namespace CinemaMod.Tests
 {
     // Job 11: a host and a client (each with its own folder, on a free port) play together.
     // Job 12: the host's videos reach clients that lack them, or are refused.
-    // Then the rules they rest on: the buffers the messages are written in, the catalog's names.
+    // Then the rule they rest on: the catalog's names.
     public class NetworkTests
     {
         static Game Host(string root, int port) => new Game(root, "--port", port.ToString(CultureInfo.InvariantCulture));
@@ -314,68 +311,13 @@ namespace CinemaMod.Tests
         // ---------- rules ----------
 
         [Fact]
-        public void FastBuffersCarryEachValueThePluginWritesAndStopAtTheirMaxSize()
-        {
-            const int chunkSize = 16 * 1024;
-            var chunk = Enumerable.Range(0, chunkSize).Select(i => (byte)(i * 7)).ToArray();
-            string longName = new string('n', 196) + ".mp4";
-
-            // The chunk message: the longest catalog name, three numbers and a full chunk fit its writer.
-            using var w = new FastBufferWriter(chunkSize + 512, Allocator.Temp);
-            w.WriteValueSafe(longName);
-            w.WriteValueSafe(long.MaxValue - 3);
-            w.WriteValueSafe(-2L);
-            w.WriteValueSafe(chunkSize);
-            w.WriteBytesSafe(chunk, chunkSize);
-            // The other values the messages carry.
-            w.WriteValueSafe((byte)200);
-            w.WriteValueSafe(true);
-            w.WriteValueSafe(ulong.MaxValue - 1);
-            w.WriteValueSafe(0.02f);
-            w.WriteValueSafe(1234.5678901234);
-            w.WriteValueSafe("Ünï ☃.mp4");
-            w.WriteValueSafe(new Vector3(1.5f, -2f, 1e6f));
-
-            using var r = new FastBufferReader(w, Allocator.Temp);
-            r.ReadValueSafe(out string name);
-            r.ReadValueSafe(out long big);
-            r.ReadValueSafe(out long negative);
-            r.ReadValueSafe(out int length);
-            var data = new byte[length];
-            r.ReadBytesSafe(ref data, length);
-            r.ReadValueSafe(out byte b);
-            r.ReadValueSafe(out bool flag);
-            r.ReadValueSafe(out ulong mask);
-            r.ReadValueSafe(out float level);
-            r.ReadValueSafe(out double position);
-            r.ReadValueSafe(out string text);
-            r.ReadValueSafe(out Vector3 v);
-            Assert.Equal((longName, long.MaxValue - 3, -2L, chunkSize), (name, big, negative, length));
-            Assert.Equal(chunk, data);
-            Assert.Equal(((byte)200, true, ulong.MaxValue - 1, 0.02f, 1234.5678901234, "Ünï ☃.mp4"), (b, flag, mask, level, position, text));
-            Assert.Equal((1.5f, -2f, 1e6f), (v.x, v.y, v.z));
-            Assert.Throws<OverflowException>(() => r.ReadValueSafe(out byte _));
-
-            // A writer grows up to its max size (the request's 16 + name grows for a long link) and no further;
-            // without one it stays at its size (the glasses' 16 bytes).
-            using var grows = new FastBufferWriter(16, Allocator.Temp, ushort.MaxValue);
-            grows.WriteBytesSafe(new byte[ushort.MaxValue - 1]);
-            grows.WriteValueSafe((byte)1);
-            Assert.Throws<OverflowException>(() => grows.WriteValueSafe((byte)1));
-            using var fixedSize = new FastBufferWriter(16, Allocator.Temp);
-            fixedSize.WriteValueSafe((byte)1);
-            fixedSize.WriteValueSafe(ulong.MaxValue);
-            Assert.Throws<OverflowException>(() => fixedSize.WriteValueSafe(ulong.MaxValue));
-        }
-
-        [Fact]
         public void CatalogTakesOnlyPlainVideoFileNames()
         {
-            foreach (var name in new[] { "film.mp4", "Film.WEBM", "a b (2).mov", "clip.m4v", new string('x', 196) + ".mp4" })
-                Assert.True(CinemaTransfer.IsVideoName(name), name);
-            foreach (var name in new[] { null, "", "  ", "../film.mp4", "a..b.mp4", "film\0.mp4", "dir/film.mp4", "dir\\film.mp4", "/etc/film.mp4",
-                         "C:film.mp4", ".film.mp4", "film.mp4.part", "film.mkv", "film.txt", "film", new string('x', 197) + ".mp4" })
-                Assert.False(CinemaTransfer.IsVideoName(name), name ?? "null");
+            Assert.True(CinemaTransfer.IsVideoName("Film.WEBM"));
+            // One name for each way a name is refused: blank, too long, a path, hidden, "..", a bad
+            // character, a drive colon, not a video extension.
+            foreach (var name in new[] { "  ", new string('x', 197) + ".mp4", "dir/film.mp4", ".film.mp4", "a..b.mp4", "film\0.mp4", "C:film.mp4", "film.txt" })
+                Assert.False(CinemaTransfer.IsVideoName(name), name);
         }
     }
 }

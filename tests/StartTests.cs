@@ -10,7 +10,8 @@ namespace CinemaMod.Tests
         [Fact]
         public void HostStartsWithEverySettingAndTheRegistrationsLogged()
         {
-            using var game = new Game();
+            // A root without the Cinema folder: the plugin makes it.
+            using var game = new Game(Path.Combine(Path.GetTempPath(), "cinema-test-" + Path.GetRandomFileName()));
             Assert.Equal("ready: host", game.Ready);
             var log = game.Log;
             Assert.Contains("Popcorn bucket item registered", log);

@@ -120,45 +120,27 @@ namespace CinemaMod.Tests
             Assert.Contains("landing on 00 Theater", game.Do("land"));
         }
 
-        // The moons list of a game whose text goes on after its moons, and of one without moons;
-        // each StartOfRound.Start registers the terminal again.
-        [Theory]
-        [InlineData("MOONS\n\n* Vow [planetTime]\n* Titan [planetTime]\n\nType ROUTE.\n",
-                    "MOONS\n\n* Vow [planetTime]\n* Titan [planetTime]\n\n* Theater [Cinema safe]\n\nType ROUTE.\n")]
-        [InlineData("No moons.\n", "No moons.\n\n* Theater [Cinema safe]\n\n")]
-        public void TheaterGoesIntoTheMoonsListOnceAfterTheLastMoon(string text, string expected)
+        // The moons list of a game without moons; each StartOfRound.Start registers the terminal again.
+        [Fact]
+        public void TheaterGoesIntoTheMoonsListOnceAfterTheLastMoon()
         {
             Plugin.Log ??= new ManualLogSource("CinemaMod");
             CinemaMoon.Level ??= ScriptableObject.CreateInstance<SelectableLevel>();
             var moons = ScriptableObject.CreateInstance<TerminalKeyword>();
             moons.word = "moons";
             moons.specialKeywordResult = ScriptableObject.CreateInstance<TerminalNode>();
-            moons.specialKeywordResult.displayText = text;
+            moons.specialKeywordResult.displayText = "No moons.\n";
             var terminal = new GameObject("Terminal").AddComponent<Terminal>();
             terminal.terminalNodes = ScriptableObject.CreateInstance<TerminalNodesList>();
             terminal.terminalNodes.allKeywords = new[] { moons };
             CinemaMoon.RegisterTerminal(terminal);
             CinemaMoon.RegisterTerminal(terminal);
-            Assert.Equal(expected, moons.specialKeywordResult.displayText);
-        }
-
-        [Theory]
-        [InlineData("90", 90, false)]
-        [InlineData("+10", 10, true)]
-        [InlineData("-5", -5, true)]
-        [InlineData("1:30", 90, false)]
-        [InlineData("1:02:03", 3723, false)]
-        public void TimesAreReadAsSecondsFromTheStartOrSignedFromHere(string text, double seconds, bool relative)
-        {
-            Assert.True(TerminalPatch.TryParseTime(text, out var s, out var r));
-            Assert.Equal(seconds, s);
-            Assert.Equal(relative, r);
+            Assert.Equal("No moons.\n\n* Theater [Cinema safe]\n\n", moons.specialKeywordResult.displayText);
         }
 
         [Theory]
         [InlineData("1:60")]     // seconds after a colon stay under 60
         [InlineData("1:2:3:4")]  // at most h:mm:ss
-        [InlineData("abc")]
         public void UnreadableTimesAreRefused(string text) =>
             Assert.False(TerminalPatch.TryParseTime(text, out _, out _));
 

@@ -82,7 +82,7 @@ namespace BepInEx
 
 namespace BepInEx.Logging
 {
-    public enum LogLevel { Fatal, Error, Warning, Message, Info, Debug }
+    public enum LogLevel { Error = 1, Warning, Info = 4 }
 
     public class ManualLogSource
     {

@@ -28,14 +28,11 @@ public class AllItemsList : ScriptableObject
 public class GrabbableObject : NetworkBehaviour
 {
     public Item itemProperties;
-    public bool grabbable = true, grabbableToEnemies = true, isHeld, isInShipRoom, isBeingUsed;
+    public bool grabbable = true, grabbableToEnemies = true, isHeld, isInShipRoom;
     public MeshRenderer mainObjectRenderer;
     public PlayerControllerB playerHeldBy;
     public float fallTime;
     public Vector3 startFallingPosition, targetFloorPosition;
 
-    public virtual void ItemActivate(bool used, bool buttonDown = true)
-    {
-        isBeingUsed = used;
-    }
+    public virtual void ItemActivate(bool used, bool buttonDown = true) { }
 }

@@ -8,7 +8,6 @@ namespace GameNetcodeStuff
     public class PlayerControllerB : MonoBehaviour
     {
         public ulong playerClientId;
-        public string playerUsername = "Player";
         public bool isPlayerControlled, isPlayerDead, inTerminalMenu;
         public bool isInElevator = true, isInHangarShipRoom = true, isInsideFactory;
         public QuickMenuManager quickMenuManager;

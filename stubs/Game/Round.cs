@@ -20,7 +20,7 @@ public class GameNetworkManager : MonoBehaviour
     private void Start() { }
 }
 
-public enum LevelWeatherType { None = -1, DustClouds, Rainy, Stormy, Foggy, Flooded, Eclipsed }
+public enum LevelWeatherType { None = -1 }
 public class RandomWeatherWithVariables { }
 public class SpawnableEnemyWithRarity { }
 public class SpawnableItemWithRarity { }
@@ -48,7 +48,6 @@ public class StartOfRound : MonoBehaviour
     public static StartOfRound Instance { get; private set; }
     public SelectableLevel[] levels = new SelectableLevel[0];
     public SelectableLevel currentLevel;
-    public int currentLevelID;
     public bool inShipPhase = true, shipHasLanded, shipIsLeaving;
     public Transform elevatorTransform, outsideShipSpawnPosition, middleOfShipNode;
     public Transform[] playerSpawnPositions;
@@ -65,11 +64,7 @@ public class StartOfRound : MonoBehaviour
     [MethodImpl(MethodImplOptions.NoInlining)]
     private void Start() { }
 
-    public void ChangeLevel(int levelID)
-    {
-        currentLevelID = levelID;
-        currentLevel = levels[levelID];
-    }
+    public void ChangeLevel(int levelID) => currentLevel = levels[levelID];
 
     /// <summary>The lever in orbit: the routed moon's scene loads and the ship lands on it.</summary>
     public bool StartGame()
@@ -100,7 +95,6 @@ public class StartOfRound : MonoBehaviour
         lamp.transform.position = new Vector3(10f, 4f, 10f);
         var wind = new GameObject("MoonWind");
         var audio = wind.AddComponent<AudioSource>();
-        audio.clip = new AudioClip { name = "Wind" };
         audio.loop = true;
         audio.volume = 0.8f;
         foreach (var go in new[] { ground, lamp, wind }) SceneManager.MoveGameObjectToScene(go, scene);

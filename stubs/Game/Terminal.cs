@@ -48,7 +48,6 @@ public class Terminal : MonoBehaviour
     public TerminalNodesList terminalNodes;
     public SelectableLevel[] moonsCatalogueList = new SelectableLevel[0];
     public int groupCredits = 60;
-    public TerminalNode currentNode;
     TerminalNode _awaiting;
 
     static TerminalNode Error(string text)
@@ -86,7 +85,6 @@ public class Terminal : MonoBehaviour
     /// <summary>Shows the node: returns its text, reroutes the ship when the node says so.</summary>
     public string LoadNewNode(TerminalNode node)
     {
-        currentNode = node;
         if (node.terminalOptions != null && node.terminalOptions.Length > 0) _awaiting = node;
         if (node.buyRerouteToMoon >= 0)
         {

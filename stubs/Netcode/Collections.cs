@@ -4,8 +4,6 @@ namespace Unity.Collections
 {
     public enum Allocator
     {
-        Temp,
-        TempJob,
-        Persistent
+        Temp
     }
 }

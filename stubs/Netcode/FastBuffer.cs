@@ -74,8 +74,6 @@ namespace Unity.Netcode
     {
         private readonly byte[] _data;
 
-        public FastBufferReader(FastBufferWriter writer, Allocator allocator) : this(writer.ToArray()) { }
-
         internal FastBufferReader(byte[] data) => _data = data ?? throw new ArgumentNullException(nameof(data));
 
         public int Length => _data.Length;

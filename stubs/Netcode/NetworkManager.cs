@@ -22,8 +22,7 @@ namespace Unity.Netcode
     public enum NetworkDelivery
     {
         Unreliable,
-        UnreliableSequenced,
-        Reliable,
+        Reliable = 2,
         ReliableSequenced,
         ReliableFragmentedSequenced
     }

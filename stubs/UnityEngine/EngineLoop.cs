@@ -81,21 +81,18 @@ namespace UnityEngine
 
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
+    public sealed class WaitForSeconds
     {
         internal readonly float seconds;
         public WaitForSeconds(float seconds) => this.seconds = seconds;
     }
 
-    public class AsyncOperation : YieldInstruction
+    public class AsyncOperation
     {
         public virtual bool isDone => true;
-        public virtual float progress => isDone ? 1f : 0f;
     }
 
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly MonoBehaviour owner;
         readonly Stack<IEnumerator> _stack = new();
@@ -177,7 +174,6 @@ namespace UnityEngine.SceneManagement
     public struct Scene
     {
         internal SceneData data;
-        public string name => data?.name;
         public bool isLoaded => data != null && data.loaded;
         public bool IsValid() => data != null;
         public GameObject[] GetRootGameObjects()

@@ -7,12 +7,9 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Bold = 1 }
 
-    public enum TextAnchor
-    {
-        UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight
-    }
+    public enum TextAnchor { UpperCenter = 1, MiddleCenter = 4 }
 
     /// <summary>One thing an OnGUI pass drew. Kind is "Label", "Button", "TextField", "Slider",
     /// "Box" or "Texture"; Rect is only known for boxes and textures (layout is not computed).</summary>
@@ -59,24 +56,14 @@ namespace UnityEngine
     {
         public static readonly GUIContent none = new("");
         public string text { get; set; }
-        public GUIContent() : this("") { }
         public GUIContent(string text) => this.text = text;
     }
 
-    public sealed class GUILayoutOption
-    {
-        internal readonly string kind;
-        internal readonly float value;
-        internal GUILayoutOption(string kind, float value)
-        {
-            this.kind = kind;
-            this.value = value;
-        }
-    }
+    public sealed class GUILayoutOption { }
 
     public static class GUIUtility
     {
-        // No system clipboard here: a plain string the host or a test can set.
+        // The clipboard, empty here.
         public static string systemCopyBuffer { get; set; } = "";
     }
 
@@ -182,8 +169,8 @@ namespace UnityEngine
         public static Vector2 BeginScrollView(Vector2 scrollPosition, params GUILayoutOption[] options) => scrollPosition;
         public static void EndScrollView() { }
 
-        public static GUILayoutOption Width(float width) => new("Width", width);
-        public static GUILayoutOption Height(float height) => new("Height", height);
+        public static GUILayoutOption Width(float width) => new();
+        public static GUILayoutOption Height(float height) => new();
 
         public static void Label(string text, GUIStyle style, params GUILayoutOption[] options) =>
             GUI.RecordLayout("Label", text ?? "");

@@ -25,12 +25,11 @@ namespace UnityEngine.Networking
         readonly UnityWebRequest _request;
         internal UnityWebRequestAsyncOperation(UnityWebRequest request) => _request = request;
         public override bool isDone => _request.result != UnityWebRequest.Result.InProgress;
-        public override float progress => _request.downloadProgress;
     }
 
     public class UnityWebRequest : IDisposable
     {
-        public enum Result { InProgress, Success, ConnectionError, ProtocolError, DataProcessingError }
+        public enum Result { InProgress, Success, ConnectionError, ProtocolError }
 
         static readonly HttpClient Http = new() { Timeout = Timeout.InfiniteTimeSpan };
 

@@ -11,11 +11,7 @@ using UnityEngine.SceneManagement;
 namespace UnityEngine
 {
     [Flags]
-    public enum HideFlags
-    {
-        None = 0, HideInHierarchy = 1, HideInInspector = 2, DontSaveInEditor = 4, NotEditable = 8,
-        DontSaveInBuild = 16, DontUnloadUnusedAsset = 32, DontSave = 52, HideAndDontSave = 61
-    }
+    public enum HideFlags { DontUnloadUnusedAsset = 32, HideAndDontSave = 61 }
 
     public class Object
     {
@@ -33,7 +29,6 @@ namespace UnityEngine
             return ReferenceEquals(a, b);
         }
         public static bool operator !=(Object a, Object b) => !(a == b);
-        public static implicit operator bool(Object o) => Alive(o);
         public override bool Equals(object other) => other is Object o ? this == o : other == null && !Alive(this);
         public override int GetHashCode() => System.Runtime.CompilerServices.RuntimeHelpers.GetHashCode(this);
         public override string ToString() => name;
@@ -107,8 +102,6 @@ namespace UnityEngine
         bool _activeSelf = true;
         string _tag = "Untagged";
 
-        public GameObject() : this("New Game Object") { }
-
         public GameObject(string name)
         {
             this.name = name;
@@ -133,7 +126,6 @@ namespace UnityEngine
         // The game's tags; setting any other throws as the engine does.
         static readonly HashSet<string> Tags = new() { "Untagged", "Player", "PhysicsProp", "InteractTrigger", "Grass", "Concrete", "Gravel" };
 
-        public GameObject gameObject => this;
         public Scene scene => transform.root.gameObject.sceneInternal;
         public bool activeInHierarchy => !destroyed && _activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
 
@@ -156,8 +148,6 @@ namespace UnityEngine
         }
 
         public T GetComponent<T>() where T : class => components.FirstOrDefault(c => c is T && !c.destroyed) as T;
-
-        public T[] GetComponents<T>() where T : class => components.Where(c => c is T && !c.destroyed).Cast<T>().ToArray();
 
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class
         {
@@ -272,7 +262,6 @@ namespace UnityEngine
         public Transform transform => gameObjectInternal?.transform;
         // A component's name is its GameObject's.
         public override string name { get => gameObjectInternal?.name ?? base.name; set { if (gameObjectInternal != null) gameObjectInternal.name = value; else base.name = value; } }
-        public string tag { get => gameObject.tag; set => gameObject.tag = value; }
         public T GetComponent<T>() where T : class => gameObject.GetComponent<T>();
         public T[] GetComponentsInChildren<T>(bool includeInactive = false) where T : class => gameObject.GetComponentsInChildren<T>(includeInactive);
 

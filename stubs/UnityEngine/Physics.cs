@@ -4,8 +4,8 @@ using System;
 
 namespace UnityEngine
 {
-    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
-    public enum CollisionDetectionMode { Discrete, Continuous, ContinuousDynamic, ContinuousSpeculative }
+    public enum QueryTriggerInteraction { Ignore = 1 }
+    public enum CollisionDetectionMode { Continuous = 1 }
 
     public class Collider : Component
     {
@@ -37,7 +37,7 @@ namespace UnityEngine
         }
     }
 
-    public class SphereCollider : Collider { public float radius { get; set; } = 0.5f; }
+    public class SphereCollider : Collider { }
     public class CapsuleCollider : Collider { }
     public class MeshCollider : Collider { public Mesh sharedMesh { get; set; } }
 

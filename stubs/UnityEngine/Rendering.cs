@@ -1,6 +1,6 @@
 // Stand-in for Unity's rendering objects. Nothing is drawn: materials keep the properties of the
 // shaders Shader.Find knows, textures keep their size (LoadImage reads a PNG or JPEG's size and
-// fails on anything else), meshes keep their data, lights and HD light data keep their values.
+// fails on anything else), meshes keep their vertices and triangles, lights keep their intensity.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -30,7 +30,6 @@ namespace UnityEngine
     public class Material : Object
     {
         readonly Dictionary<string, object> _props = new();
-        readonly HashSet<string> _keywords = new();
         public Shader shader { get; private set; }
         public int renderQueue { get; set; } = 2000;
 
@@ -48,7 +47,6 @@ namespace UnityEngine
         {
             shader = source.shader;
             foreach (var p in source._props) _props[p.Key] = p.Value;
-            _keywords.UnionWith(source._keywords);
             renderQueue = source.renderQueue;
             name = source.name;
         }
@@ -62,12 +60,12 @@ namespace UnityEngine
         public float GetFloat(string n) => _props.TryGetValue(n, out var v) && v is float f ? f : 0f;
         public void SetFloat(string n, float f) { if (HasProperty(n)) _props[n] = f; }
         public string[] GetTexturePropertyNames() => shader.textures.ToArray();
-        public void DisableKeyword(string k) => _keywords.Remove(k);
+        public void DisableKeyword(string k) { }
     }
 
-    public enum TextureFormat { RGBA32 = 4, ARGB32 = 5, RGB24 = 3 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
-    public enum TextureWrapMode { Repeat, Clamp, Mirror, MirrorOnce }
+    public enum TextureFormat { RGBA32 = 4 }
+    public enum FilterMode { Point, Bilinear }
+    public enum TextureWrapMode { Clamp = 1 }
 
     public class Texture : Object
     {
@@ -80,27 +78,19 @@ namespace UnityEngine
 
     public class Texture2D : Texture
     {
-        Color[] _pixels;
         public Texture2D(int width, int height) : this(width, height, TextureFormat.RGBA32, true) { }
         public Texture2D(int width, int height, TextureFormat format, bool mipChain)
         {
             this.width = width;
             this.height = height;
-            _pixels = new Color[width * height];
         }
 
         static Texture2D _white;
         public static Texture2D whiteTexture => _white ??= new Texture2D(4, 4) { name = "white" };
 
-        public void SetPixel(int x, int y, Color c)
-        {
-            if (_pixels != null && x >= 0 && y >= 0 && x < width && y < height) _pixels[y * width + x] = c;
-        }
-        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false)
-        {
-            if (makeNoLongerReadable) _pixels = null;
-        }
-        internal void Resize(int w, int h) { width = w; height = h; _pixels = new Color[w * h]; }
+        public void SetPixel(int x, int y, Color c) { }
+        public void Apply(bool updateMipmaps = true, bool makeNoLongerReadable = false) { }
+        internal void Resize(int w, int h) { width = w; height = h; }
     }
 
     public static class ImageConversion
@@ -137,15 +127,13 @@ namespace UnityEngine
     {
         public static RenderTexture active { get; set; }
         public RenderTexture(int width, int height, int depth) { this.width = width; this.height = height; }
-        bool _created;
-        public bool Create() => _created = true;
-        public void Release() => _created = false;
+        public bool Create() => true;
+        public void Release() { }
     }
 
     public sealed class Sprite : Object
     {
-        public Texture2D texture { get; private set; }
-        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new() { texture = texture };
+        public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot) => new();
     }
 
     public static class GL
@@ -167,7 +155,6 @@ namespace UnityEngine
                 if (!_instanced && _material != null) { _material = new Material(_material) { name = _material.name + " (Instance)" }; _instanced = true; }
                 return _material;
             }
-            set { _material = value; _instanced = true; }
         }
         public ShadowCastingMode shadowCastingMode { get; set; } = ShadowCastingMode.On;
         public bool receiveShadows { get; set; } = true;
@@ -195,35 +182,12 @@ namespace UnityEngine
         public Vector3[] vertices { get => (Vector3[])_vertices.Clone(); set => _vertices = (Vector3[])value.Clone(); }
         public int[] triangles { get => (int[])_triangles.Clone(); set => _triangles = (int[])value.Clone(); }
         public Vector2[] uv { get; set; } = Array.Empty<Vector2>();
-        public Vector3[] normals { get; private set; } = Array.Empty<Vector3>();
-        public Bounds bounds { get; private set; }
 
         public void SetVertices(List<Vector3> v) => _vertices = v.ToArray();
         public void SetTriangles(List<int> t, int submesh) => _triangles = t.ToArray();
 
-        public void RecalculateNormals()
-        {
-            var n = new Vector3[_vertices.Length];
-            for (int i = 0; i + 2 < _triangles.Length; i += 3)
-            {
-                var a = _vertices[_triangles[i]];
-                var face = Vector3.Cross(_vertices[_triangles[i + 1]] - a, _vertices[_triangles[i + 2]] - a);
-                for (int k = 0; k < 3; k++) n[_triangles[i + k]] += face;
-            }
-            normals = n.Select(v => v.normalized).ToArray();
-        }
-
-        public void RecalculateBounds()
-        {
-            if (_vertices.Length == 0) { bounds = default; return; }
-            Vector3 lo = _vertices[0], hi = _vertices[0];
-            foreach (var v in _vertices)
-            {
-                lo = new Vector3(Math.Min(lo.x, v.x), Math.Min(lo.y, v.y), Math.Min(lo.z, v.z));
-                hi = new Vector3(Math.Max(hi.x, v.x), Math.Max(hi.y, v.y), Math.Max(hi.z, v.z));
-            }
-            bounds = new Bounds((lo + hi) / 2f, hi - lo);
-        }
+        public void RecalculateNormals() { }
+        public void RecalculateBounds() { }
 
         public void CombineMeshes(CombineInstance[] parts, bool mergeSubMeshes = true, bool useMatrices = true)
         {
@@ -261,21 +225,17 @@ namespace UnityEngine
                 m._vertices = new[] { Vector3.right / 2, Vector3.left / 2, Vector3.up / 2, Vector3.down / 2, Vector3.forward / 2, Vector3.back / 2 };
                 m._triangles = new[] { 0, 2, 4, 2, 1, 4, 1, 3, 4, 3, 0, 4, 2, 0, 5, 1, 2, 5, 3, 1, 5, 0, 3, 5 };
             }
-            m.RecalculateNormals();
-            m.RecalculateBounds();
             Builtin[type] = m;
             return m;
         }
     }
 
-    public enum LightType { Spot, Directional, Point, Area }
+    public enum LightType { Spot, Directional, Point }
 
     public class Light : Behaviour
     {
         public LightType type { get; set; } = LightType.Point;
         public float intensity { get; set; } = 1f;
-        public float range { get; set; } = 10f;
-        public Color color { get; set; } = Color.white;
     }
 
     public class Camera : Behaviour
@@ -287,9 +247,9 @@ namespace UnityEngine
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
-    public enum CompareFunction { Disabled, Never, Less, Equal, LessEqual, Greater, NotEqual, GreaterEqual, Always }
-    public enum IndexFormat { UInt16, UInt32 }
+    public enum ShadowCastingMode { Off, On }
+    public enum CompareFunction { Equal = 3, LessEqual = 4 }
+    public enum IndexFormat { UInt32 = 1 }
 
     public class Volume : MonoBehaviour
     {
@@ -309,10 +269,7 @@ namespace UnityEngine.Rendering
         }
     }
 
-    public class VolumeComponent : ScriptableObject
-    {
-        public bool active = true;
-    }
+    public class VolumeComponent : ScriptableObject { }
 
     public class VolumeParameter<T>
     {
@@ -329,28 +286,23 @@ namespace UnityEngine.Rendering.HighDefinition
         public static bool ValidateMaterial(Material material) => true;
     }
 
-    public enum HDLightTypeAndShape { Point, BoxSpot, PyramidSpot, ConeSpot, Directional, RectangleArea, TubeArea, DiscArea }
-    public enum LightUnit { Lumen, Candela, Lux, Nits, Ev100 }
-    public enum ExposureMode { Fixed, Automatic, AutomaticHistogram, CurveMapping, UsePhysicalCamera }
+    public enum HDLightTypeAndShape { Point, Directional = 4 }
+    public enum LightUnit { Lumen, Lux = 2 }
+    public enum ExposureMode { Fixed }
 
     public class HDAdditionalLightData : MonoBehaviour
     {
         public float intensity { get; private set; }
-        public LightUnit lightUnit { get; private set; }
-        public float range { get; private set; }
-        public Color color { get; private set; } = Color.white;
-        public bool shadows { get; private set; }
 
         public void SetIntensity(float value, LightUnit unit)
         {
             intensity = value;
-            lightUnit = unit;
             var l = GetComponent<Light>();
             if (l != null) l.intensity = value;
         }
-        public void SetRange(float value) { range = value; var l = GetComponent<Light>(); if (l != null) l.range = value; }
-        public void SetColor(Color value, float colorTemperature = -1f) { color = value; var l = GetComponent<Light>(); if (l != null) l.color = value; }
-        public void EnableShadows(bool on) => shadows = on;
+        public void SetRange(float value) { }
+        public void SetColor(Color value, float colorTemperature = -1f) { }
+        public void EnableShadows(bool on) { }
     }
 
     public static class GameObjectExtension

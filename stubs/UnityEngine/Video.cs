@@ -11,11 +11,11 @@ namespace UnityEngine.Video
 {
     public enum VideoSource { VideoClip, Url }
 
-    public enum VideoRenderMode { CameraFarPlane, CameraNearPlane, RenderTexture, MaterialOverride, APIOnly }
+    public enum VideoRenderMode { RenderTexture = 2, MaterialOverride }
 
-    public enum VideoAspectRatio { NoScaling, FitVertically, FitHorizontally, FitInside, FitOutside, Stretch }
+    public enum VideoAspectRatio { FitHorizontally = 2, FitInside }
 
-    public enum VideoAudioOutputMode { None, AudioSource, Direct, APIOnly }
+    public enum VideoAudioOutputMode { AudioSource = 1, Direct }
 
     public class VideoPlayer : Behaviour
     {
@@ -42,10 +42,9 @@ namespace UnityEngine.Video
         public event EventHandler loopPointReached;
         public event ErrorEventHandler errorReceived;
 
-        readonly bool[] _trackEnabled = new bool[64];
         readonly AudioSource[] _trackTarget = new AudioSource[64];
 
-        public void EnableAudioTrack(ushort trackIndex, bool enabled) => _trackEnabled[trackIndex] = enabled;
+        public void EnableAudioTrack(ushort trackIndex, bool enabled) { }
         public void SetTargetAudioSource(ushort trackIndex, AudioSource source) => _trackTarget[trackIndex] = source;
         public AudioSource GetTargetAudioSource(ushort trackIndex) => _trackTarget[trackIndex];
 
