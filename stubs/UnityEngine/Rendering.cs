@@ -273,9 +273,7 @@ namespace UnityEngine.Rendering
 
     public class VolumeParameter<T>
     {
-        public T value;
-        public bool overrideState;
-        public void Override(T x) { overrideState = true; value = x; }
+        public void Override(T x) { }
     }
 }
 
