@@ -34,6 +34,8 @@ namespace CinemaMod
         public static bool Busy => _busy;
         private static bool _busy;
         private static Process _process;
+        // Counts Cancel calls, so a download routine can tell it was cancelled while it waited.
+        private static int _cancels;
 
         public static string ToolsDir => Path.Combine(Plugin.VideoDir, "_tools");
 
@@ -113,6 +115,7 @@ namespace CinemaMod
 
         private static IEnumerator DownloadRoutine(string url, int hall)
         {
+            var cancels = _cancels;
             var ytdlp = FindTool("yt-dlp");
             if (ytdlp == null)
             {
@@ -131,6 +134,7 @@ namespace CinemaMod
                     req.downloadHandler = new DownloadHandlerFile(target + ".part") { removeFileOnAbort = true };
                     req.timeout = 120;
                     yield return req.SendWebRequest();
+                    if (cancels != _cancels) yield break;
                     if (req.result != UnityWebRequest.Result.Success)
                     {
                         Fail("Could not download yt-dlp: " + req.error);
@@ -156,6 +160,7 @@ namespace CinemaMod
                 Plugin.AutoDownloadYtDlp.Value && Application.platform == RuntimePlatform.WindowsPlayer)
             {
                 yield return EnsureFfmpeg();
+                if (cancels != _cancels) yield break;
             }
 
             Status = "Starting download...";
@@ -362,6 +367,8 @@ namespace CinemaMod
                 }
                 Post(() =>
                 {
+                    // A cancelled download reports nothing and leaves a newer one alone.
+                    if (_process != p) { p.Dispose(); return; }
                     _process = null;
                     p.Dispose();
                     if (code == 0 && path != null && File.Exists(path)) Done(path, hall);
@@ -437,6 +444,7 @@ namespace CinemaMod
         {
             try { if (_process != null && !_process.HasExited) _process.Kill(); } catch { }
             _process = null;
+            _cancels++;
             _busy = false;
             Status = "";
         }

@@ -509,9 +509,9 @@ static class CinemaTerrain
 
         // a yellow sign beside the road, at the point where you step out of the ship
         var sign = Lit(new Color(0.95f, 0.72f, 0.15f), 0.4f);
-        Box("SignPostL", new Vector3(-3.6f, 1.2f, 5f), new Vector3(0.15f, 2.4f, 0.15f), poleMat, layer);
-        Box("SignPostR", new Vector3(-1.4f, 1.2f, 5f), new Vector3(0.15f, 2.4f, 0.15f), poleMat, layer);
-        Box("SignBoard", new Vector3(-2.5f, 2.3f, 5f), new Vector3(2.6f, 0.9f, 0.1f), sign, 0, false);
+        Box("SignPostL", new Vector3(-4.9f, 1.2f, 5f), new Vector3(0.15f, 2.4f, 0.15f), poleMat, layer);
+        Box("SignPostR", new Vector3(-2.7f, 1.2f, 5f), new Vector3(0.15f, 2.4f, 0.15f), poleMat, layer);
+        Box("SignBoard", new Vector3(-3.8f, 2.3f, 5f), new Vector3(2.6f, 0.9f, 0.1f), sign, 0, false);
     }
 
     // ---- scenery ------------------------------------------------------------
