@@ -232,6 +232,7 @@ namespace CinemaMod
 
                 var until = Time.realtimeSinceStartup + 180;
                 while (!proc.HasExited && Time.realtimeSinceStartup < until) yield return null;
+                try { if (!proc.HasExited) proc.Kill(); } catch { }
                 proc.Dispose();
 
                 try
