@@ -240,8 +240,9 @@ namespace CinemaMod.Tests
             using var game = new Game();
             game.Land();
             game.Do("goto PopcornCounter");
-            Assert.Contains("TIP Popcorn: A popcorn bucket is on the counter", game.Text("interact Get popcorn"));
-            game.Do("interact Get popcorn");
+            // Both presses go in one write, so the game takes them well inside the 0.5 s gap.
+            Assert.Contains("TIP Popcorn: A popcorn bucket is on the counter", game.Text("interact Get popcorn\ninteract Get popcorn"));
+            game.Until(l => l == "ok");
             Assert.Equal(1, Count(game, bucket));
             Assert.Contains("holding Popcorn", game.Text("grab"));
             game.Do("use");
