@@ -41,8 +41,8 @@ internal static class CinemaMoon
     private const float HD = 20f;  // hall depth
     private const float D = 30f;   // building depth
     private const float H = 9f;    // ceiling height
-    private const float Base = 0.4f;     // wall/partition thickness
-    private const float P = 1.6f;        // cabin floor top height
+    private const float WallThickness = 0.4f;     // wall/partition thickness
+    private const float CabinFloor = 1.6f;        // cabin floor top height
     private const float RampLen = 6f;
     private const float TerraceD = 6f;   // entrance terrace depth
     private const float ZE = -15f;       // entrance wall
@@ -216,21 +216,21 @@ internal static class CinemaMoon
         var opts = new List<CompatibleNoun>();
         foreach (var o in routeNoun.result.terminalOptions)
         {
-            var o2 = new CompatibleNoun(o.noun, o.result);
+            var option = new CompatibleNoun(o.noun, o.result);
             // Only the confirm option reroutes, with a moon id of 0 or more. It gets its own copy,
             // so the company's confirm node is left untouched. Other options such as deny keep the
             // shared node.
             if (o.result != null && o.result.buyRerouteToMoon >= 0)
             {
-                var n2 = Object.Instantiate(o.result);
-                n2.name = "theaterRouteConfirm";
-                n2.buyRerouteToMoon = Level.levelID;
-                n2.itemCost = 0;
-                n2.displayPlanetInfo = Level.levelID;
-                n2.displayText = $"Routing autopilot to {Level.PlanetName}.\nYour new balance is [playerCredits].\n\nGrab some popcorn.\n\n";
-                o2.result = n2;
+                var confirm = Object.Instantiate(o.result);
+                confirm.name = "theaterRouteConfirm";
+                confirm.buyRerouteToMoon = Level.levelID;
+                confirm.itemCost = 0;
+                confirm.displayPlanetInfo = Level.levelID;
+                confirm.displayText = $"Routing autopilot to {Level.PlanetName}.\nYour new balance is [playerCredits].\n\nGrab some popcorn.\n\n";
+                option.result = confirm;
             }
-            opts.Add(o2);
+            opts.Add(option);
         }
         nodeRoute.terminalOptions = opts.ToArray();
         route.compatibleNouns = route.compatibleNouns.Append(new CompatibleNoun(keyword, nodeRoute)).ToArray();
@@ -348,8 +348,8 @@ internal static class CinemaMoon
         origin = default;
         rotation = Quaternion.identity;
         where = "";
-        // Defaults used when no spot is found: the sky building uses a ramp drop of P.
-        rampDrop = P;
+        // Defaults used when no spot is found: the sky building uses a ramp drop of CabinFloor.
+        rampDrop = CabinFloor;
         var sor = StartOfRound.Instance;
         Vector3 door = sor.outsideShipSpawnPosition != null ? sor.outsideShipSpawnPosition.position : sor.elevatorTransform.position;
         Vector3 middle = sor.middleOfShipNode != null ? sor.middleOfShipNode.position : sor.elevatorTransform.position;
@@ -401,10 +401,10 @@ internal static class CinemaMoon
                 // z = -27.5 is where the ramp meets the ground: the ramp is centred at -24.5 and
                 // runs 6 m.
                 if (!Ground(centre + rot * new Vector3(0f, 0f, -27.5f), groundY, mask, out float rampFoot)) continue;
-                // Cabin floor is at high + P and the ground at the ramp foot is rampFoot, so the
+                // Cabin floor is at high + CabinFloor and the ground at the ramp foot is rampFoot, so the
                 // ramp drops their difference. Example: high 10.0, rampFoot 9.5 gives 1.6 + 0.5 =
                 // 2.1 m.
-                float drop = P + (high - rampFoot);
+                float drop = CabinFloor + (high - rampFoot);
                 // With the 6 m ramp run, 0.3..3.6 m of drop keeps the slope between about 2.9° and
                 // 31°.
                 if (drop < 0.3f || drop > 3.6f) continue;
@@ -414,8 +414,8 @@ internal static class CinemaMoon
                 var half = new Vector3(23.1f, 9.3f, 15.6f);
                 // The second box covers the ramp: 5.2 × 2.4 × 6 m centred at z = -24.5, from
                 // rampFoot + 0.4 to rampFoot + 2.8, over the ramp's z range of -27.5 to -21.5.
-                if (Physics.CheckBox(new Vector3(centre.x, high + Base + Base + half.y, centre.z), half, rot, mask, QueryTriggerInteraction.Ignore)
-                    || Physics.CheckBox(new Vector3(centre.x, rampFoot + P, centre.z) + rot * new Vector3(0f, 0f, -24.5f), new Vector3(2.6f, 1.2f, 3f), rot, mask, QueryTriggerInteraction.Ignore))
+                if (Physics.CheckBox(new Vector3(centre.x, high + WallThickness + WallThickness + half.y, centre.z), half, rot, mask, QueryTriggerInteraction.Ignore)
+                    || Physics.CheckBox(new Vector3(centre.x, rampFoot + CabinFloor, centre.z) + rot * new Vector3(0f, 0f, -24.5f), new Vector3(2.6f, 1.2f, 3f), rot, mask, QueryTriggerInteraction.Ignore))
                     continue;
                 // The building sits on the highest sample. The foundation reaches 6 m below the
                 // origin, so ground up to the 3.5 m spread lower still meets it.
@@ -453,7 +453,7 @@ internal static class CinemaMoon
             _onGround = true;
             origin = CinemaTerrain.Root.TransformPoint(CinemaTerrain.BuildingLocal);
             rotation = CinemaTerrain.Root.rotation;
-            _rampDrop = P;
+            _rampDrop = CabinFloor;
             where = "at the end of the road";
         }
         else _onGround = FindGroundSpot(out origin, out rotation, out _rampDrop, out where);
@@ -463,7 +463,7 @@ internal static class CinemaMoon
             // Sky fallback: 300 m above the ship, with no rotation.
             origin = (ship != null ? ship.position : Vector3.zero) + new Vector3(0f, 300f, 0f);
             rotation = Quaternion.identity;
-            _rampDrop = P;
+            _rampDrop = CabinFloor;
         }
         _room = new GameObject("CinemaTheaterRoom");
         _room.transform.SetPositionAndRotation(origin, rotation);
@@ -488,9 +488,9 @@ internal static class CinemaMoon
 
         // Spans -6.0 to 0.2 under the room origin, deep enough to meet ground up to 3.5 m lower at
         // the edges.
-        Box("Foundation", new Vector3(0f, -2.9f, 0f), new Vector3(46f, P + 4.6f, 31f), floorMat, layer);
+        Box("Foundation", new Vector3(0f, -2.9f, 0f), new Vector3(46f, CabinFloor + 4.6f, 31f), floorMat, layer);
         Box("HallFloor", new Vector3(0f, 0.3f, 5f), new Vector3(BW, 0.2f, HD), carpet, layer);
-        // The top at 1.6 equals P, the cabin floor.
+        // The top at 1.6 equals CabinFloor, the cabin floor.
         Box("LobbyFloor", new Vector3(0f, 1f, -10f), new Vector3(BW, 1.2f, LD), Lobby(new Color(0.11f, 0.13f, 0.18f)), layer);
         SlabWithHole("Ceiling", 9.4f, 9.7f, -23f, 23f, -15.5f, 15.5f, ceiling, layer);
         float wallH = 9.4f;
@@ -506,9 +506,9 @@ internal static class CinemaMoon
         Box("EntranceL", new Vector3(-2f - sideW / 2f, wallH / 2f, -15.25f), new Vector3(sideW + 0.5f, wallH, 0.5f), cream, layer);
         Box("EntranceR", new Vector3(2f + sideW / 2f, wallH / 2f, -15.25f), new Vector3(sideW + 0.5f, wallH, 0.5f), cream, layer);
         // Spans 5.2 to 9.4 m, so the door opening is 3.6 m tall from the 1.6 m floor.
-        Box("EntranceTop", new Vector3(0f, (5.2f + wallH) / 2f, -15.25f), new Vector3(4f, wallH - P - 3.6f, 0.5f), cream, layer);
+        Box("EntranceTop", new Vector3(0f, (5.2f + wallH) / 2f, -15.25f), new Vector3(4f, wallH - CabinFloor - 3.6f, 0.5f), cream, layer);
         // Fills the doorway below floor level.
-        Box("EntranceStep", new Vector3(0f, 0.8f, -15.25f), new Vector3(4f, P, 0.5f), floorMat, layer);
+        Box("EntranceStep", new Vector3(0f, 0.8f, -15.25f), new Vector3(4f, CabinFloor, 0.5f), floorMat, layer);
 
         // Ramp from the terrace down to the ground
         float rampAngle = Mathf.Atan2(_rampDrop, RampLen) * Mathf.Rad2Deg;
@@ -516,13 +516,13 @@ internal static class CinemaMoon
         float rampZ = -21.5f;
         // Centred at z = -24.5 between the terrace (-21.5) and the ground (-27.5). Sinking it 0.12
         // puts its 0.25 m thick top on the slope line.
-        Box("Ramp", new Vector3(0f, P - _rampDrop / 2f - 0.12f, rampZ - 3f), new Vector3(4.8f, 0.25f, rampLength + 0.4f), floorMat, layer, true, new Vector3(-rampAngle, 0f, 0f));
+        Box("Ramp", new Vector3(0f, CabinFloor - _rampDrop / 2f - 0.12f, rampZ - 3f), new Vector3(4.8f, 0.25f, rampLength + 0.4f), floorMat, layer, true, new Vector3(-rampAngle, 0f, 0f));
         var red = Lobby(new Color(0.62f, 0.03f, 0.05f));
         var gold = Lobby(new Color(0.95f, 0.72f, 0.2f));
-        // Ground height at the ramp foot in room space (P - drop).
-        float groundY = P - _rampDrop;
+        // Ground height at the ramp foot in room space (CabinFloor - drop).
+        float groundY = CabinFloor - _rampDrop;
         float frontZ = rampZ - RampLen;
-        Box("CarpetRamp", new Vector3(0f, P - _rampDrop / 2f + 0.02f, rampZ - 3f), new Vector3(2.6f, 0.02f, rampLength + 0.3f), red, 0, false, new Vector3(-rampAngle, 0f, 0f));
+        Box("CarpetRamp", new Vector3(0f, CabinFloor - _rampDrop / 2f + 0.02f, rampZ - 3f), new Vector3(2.6f, 0.02f, rampLength + 0.3f), red, 0, false, new Vector3(-rampAngle, 0f, 0f));
         Box("CarpetFront", new Vector3(0f, groundY + 0.08f, frontZ - 4.5f), new Vector3(2.6f, 0.04f, 9f), red, _roomLayer);
         // Spans the terrace from -21.5 to -15.5, centred at -18.5.
         Box("CarpetTerrace", new Vector3(0f, 1.62f, (rampZ + ZE - 0.5f) / 2f), new Vector3(2.6f, 0.02f, TerraceD), red, 0, false);
@@ -553,13 +553,13 @@ internal static class CinemaMoon
             // the centre line.
             float px = (i - 1.5f) * 11.25f;
             if (Mathf.Abs(px) < 3f) continue;
-            Box("LobbyPillar" + i, new Vector3(px, P + (wallH - P) / 2f, lobbyZ), new Vector3(0.8f, wallH - P, 0.8f), trim, layer);
+            Box("LobbyPillar" + i, new Vector3(px, CabinFloor + (wallH - CabinFloor) / 2f, lobbyZ), new Vector3(0.8f, wallH - CabinFloor, 0.8f), trim, layer);
         }
         Box("LobbyTrimL", new Vector3(-22.47f, 2.6f, lobbyZ), new Vector3(0.06f, 0.15f, LD), trim, 0, false);
         Box("LobbyTrimR", new Vector3(22.47f, 2.6f, lobbyZ), new Vector3(0.06f, 0.15f, LD), trim, 0, false);
-        CinemaPopcorn.BuildCorner(_room.transform, new Vector3(-20.3f, P, -5.9f),
+        CinemaPopcorn.BuildCorner(_room.transform, new Vector3(-20.3f, CabinFloor, -5.9f),
             (name, pos, size, mat, lay, col) => Box(name, pos, size, mat, lay, col), layer);
-        var table = new Vector3(-21.6f, P, -10.55f);
+        var table = new Vector3(-21.6f, CabinFloor, -10.55f);
         Box("GlassesTableTop", table + new Vector3(0f, 0.85f, 0f), new Vector3(0.7f, 0.06f, 0.9f), wood, layer);
         Box("GlassesTableLeg", table + new Vector3(0f, 0.41f, 0f), new Vector3(0.12f, 0.82f, 0.12f), dark, layer);
         Box("GlassesTableFoot", table + new Vector3(0f, 0.03f, 0f), new Vector3(0.5f, 0.06f, 0.5f), dark, layer);
@@ -574,12 +574,12 @@ internal static class CinemaMoon
         for (int i = 0; i <= GroundHalls; i++)
         {
             float x1 = i < GroundHalls ? HallX(i) - 1.3f : 22.5f;
-            Box("HallWall" + i, new Vector3((x0 + x1) / 2f, wallH / 2f, ZW), new Vector3(x1 - x0, wallH, Base), wallMat, layer);
+            Box("HallWall" + i, new Vector3((x0 + x1) / 2f, wallH / 2f, ZW), new Vector3(x1 - x0, wallH, WallThickness), wallMat, layer);
             if (i < GroundHalls)
             {
                 float hx = HallX(i);
                 // Spans 4.8 to 9.4, so the hall doors are 3.2 m tall above the 1.6 m floor.
-                Box("HallDoorTop" + i, new Vector3(hx, (4.8f + wallH) / 2f, ZW), new Vector3(2.6f, wallH - P - 3.2f, Base), wallMat, layer);
+                Box("HallDoorTop" + i, new Vector3(hx, (4.8f + wallH) / 2f, ZW), new Vector3(2.6f, wallH - CabinFloor - 3.2f, WallThickness), wallMat, layer);
                 Box("HallDoorFrame" + i, new Vector3(hx, 4.9f, -5.3f), new Vector3(3f, 0.2f, 0.06f), trim, 0, false);
                 Digit(i + 1, new Vector3(hx, 6.4f, -5.34f), marquee, dark);
                 x0 = hx + 1.3f;
@@ -589,7 +589,7 @@ internal static class CinemaMoon
         {
             // Partitions at x = ±7.5, between neighbouring halls.
             float px = HallX(i) - HW / 2f;
-            Box("Partition" + i, new Vector3(px, wallH / 2f, 5f), new Vector3(Base, wallH, HD), wallMat, layer);
+            Box("Partition" + i, new Vector3(px, wallH / 2f, 5f), new Vector3(WallThickness, wallH, HD), wallMat, layer);
         }
         // Posters must be loaded before the upper floor and lobby decor, which place the posters.
         LoadPosters();
@@ -602,7 +602,7 @@ internal static class CinemaMoon
         // Both points are stored in world space because Tick and Enter compare them with world
         // positions.
         _seatSpawn = _room.transform.TransformPoint(new Vector3(0f, 2.1f, -12f));
-        _exitPad = _room.transform.TransformPoint(new Vector3(0f, P, -13.8f));
+        _exitPad = _room.transform.TransformPoint(new Vector3(0f, CabinFloor, -13.8f));
         // The pad is drawn only in the sky; on the ground players walk back.
         if (!_onGround)
             Box("ExitPad", new Vector3(0f, 1.63f, -13.8f), new Vector3(2f, 0.06f, 2f), exitGreen, 0, false);
@@ -667,11 +667,11 @@ internal static class CinemaMoon
         {
             float w = x1 - x0;
             float cx = (x0 + x1) / 2f;
-            Box(n, new Vector3(cx, P + tileH / 2f, fz - 0.08f), new Vector3(w, tileH, 0.16f), tile, 0, false);
+            Box(n, new Vector3(cx, CabinFloor + tileH / 2f, fz - 0.08f), new Vector3(w, tileH, 0.16f), tile, 0, false);
             for (float y = 2f; y < canopyY - 0.05f; y += 0.4f)
                 Box(n + "GroutH", new Vector3(cx, y, fz - 0.165f), new Vector3(w, 0.03f, 0.01f), grout, 0, false);
             for (float x = x0 + 0.4f; x < x1 - 0.05f; x += 0.4f)
-                Box(n + "GroutV", new Vector3(x, P + tileH / 2f, fz - 0.165f), new Vector3(0.03f, tileH, 0.01f), grout, 0, false);
+                Box(n + "GroutV", new Vector3(x, CabinFloor + tileH / 2f, fz - 0.165f), new Vector3(0.03f, tileH, 0.01f), grout, 0, false);
         }
         // z of the canopy's front edge: it bulges out most in the middle
         float CanopyEdge(float x)
@@ -693,7 +693,7 @@ internal static class CinemaMoon
 
         // From 0.5 m below the ground up to the 1.6 m floor, so the terrace also reaches the
         // ground on sloping spots.
-        Box("Terrace", new Vector3(0f, (groundY - 0.5f + P) / 2f, plazaZ), new Vector3(22f, P - groundY + 0.5f, 6f), terracotta, _roomLayer);
+        Box("Terrace", new Vector3(0f, (groundY - 0.5f + CabinFloor) / 2f, plazaZ), new Vector3(22f, CabinFloor - groundY + 0.5f, 6f), terracotta, _roomLayer);
         for (int s = -1; s <= 1; s += 2)
         {
             PlazaLine("PlazaLineA", new Vector3(s * 3f, 0f, frontZ + 0.4f), new Vector3(s * 2.4f, 0f, fz - 0.4f));
@@ -721,13 +721,13 @@ internal static class CinemaMoon
             Box("BenchSeat", new Vector3(bx, 2.05f, bz), new Vector3(0.6f, 0.1f, 2.4f), benchWood, _roomLayer);
             Box("BenchBack", new Vector3(bx + s * 0.27f, 2.4f, bz), new Vector3(0.08f, 0.6f, 2.4f), benchWood, 0, false);
             for (int e = -1; e <= 1; e += 2)
-                Box("BenchLeg", new Vector3(bx, P + 0.2f, bz + e * 1f), new Vector3(0.5f, 0.4f, 0.08f), bronze, 0, false);
+                Box("BenchLeg", new Vector3(bx, CabinFloor + 0.2f, bz + e * 1f), new Vector3(0.5f, 0.4f, 0.08f), bronze, 0, false);
         }
         BuildClown(new Vector3(hw - 1f - 0.05f, 2.1f, plazaZ - 0.5f + 0.3f), 1);
 
         // Tiled front with glass doors, windows and poster cases
         canopyY = 6.2f;
-        tileH = canopyY - P;
+        tileH = canopyY - CabinFloor;
         for (int s = -1; s <= 1; s += 2)
         {
             Tile("TileInner", s < 0 ? -gap / 2f - 0.6f : gap / 2f, s < 0 ? -gap / 2f : gap / 2f + 0.6f);
@@ -743,13 +743,13 @@ internal static class CinemaMoon
             float caseX = s * 9.7f;
             Box("WindowFrame", new Vector3(windowX, 3.4f, fz - 0.19f), new Vector3(1.9f, 2.7f, 0.06f), white, 0, false);
             Box("Window", new Vector3(windowX, 3.4f, fz - 0.23f), new Vector3(1.6f, 2.4f, 0.04f), windowGlass, 0, false);
-            Box("PosterCaseFrame", new Vector3(caseX, P + 1.7f, fz - 0.19f), new Vector3(1.3f, 1.9f, 0.06f), white, 0, false);
-            Box("PosterCase", new Vector3(caseX, P + 1.7f, fz - 0.23f), new Vector3(1.05f, 1.6f, 0.04f),
+            Box("PosterCaseFrame", new Vector3(caseX, CabinFloor + 1.7f, fz - 0.19f), new Vector3(1.3f, 1.9f, 0.06f), white, 0, false);
+            Box("PosterCase", new Vector3(caseX, CabinFloor + 1.7f, fz - 0.23f), new Vector3(1.05f, 1.6f, 0.04f),
                 Lobby(s < 0 ? new Color(0.95f, 0.75f, 0.3f) : new Color(0.4f, 0.7f, 0.95f)), 0, false);
         }
-        Box("DoorJambL", new Vector3(-gap / 2f - 0.08f, P + doorH / 2f, fz - 0.1f), new Vector3(0.16f, doorH, 0.2f), white, 0, false);
-        Box("DoorJambR", new Vector3(gap / 2f + 0.08f, P + doorH / 2f, fz - 0.1f), new Vector3(0.16f, doorH, 0.2f), white, 0, false);
-        Box("DoorHeader", new Vector3(0f, P + doorH + 0.1f, fz - 0.1f), new Vector3(gap + 0.32f, 0.2f, 0.2f), white, 0, false);
+        Box("DoorJambL", new Vector3(-gap / 2f - 0.08f, CabinFloor + doorH / 2f, fz - 0.1f), new Vector3(0.16f, doorH, 0.2f), white, 0, false);
+        Box("DoorJambR", new Vector3(gap / 2f + 0.08f, CabinFloor + doorH / 2f, fz - 0.1f), new Vector3(0.16f, doorH, 0.2f), white, 0, false);
+        Box("DoorHeader", new Vector3(0f, CabinFloor + doorH + 0.1f, fz - 0.1f), new Vector3(gap + 0.32f, 0.2f, 0.2f), white, 0, false);
 
         // Canopy in 1 m segments following the curved edge
         for (int i = 0; i < 22; i++)
@@ -1200,7 +1200,7 @@ internal static class CinemaMoon
         }
     }
 
-    private static void BuildUpperFoyerDecor(float doorX, float P2)
+    private static void BuildUpperFoyerDecor(float doorX, float floorY)
     {
         var wallColor = new Color(0.19f, 0.23f, 0.29f);
         var wallMat = M(wallColor);
@@ -1210,7 +1210,7 @@ internal static class CinemaMoon
         var bulb = M(new Color(1f, 0.95f, 0.85f));
         var baseboard = M(new Color(0.05f, 0.05f, 0.06f));
         // 16.7 with the upper foyer floor at 11.1.
-        float ceilY = P2 + 5.6f;
+        float ceilY = floorY + 5.6f;
         float zIn0 = ZE;
         // Front face of the hall wall at ZW (-5 minus half of its 0.4 m).
         float zIn1 = -5.2f;
@@ -1220,27 +1220,27 @@ internal static class CinemaMoon
 
         void WallX(string name, float x, float sign)
         {
-            Box(name, new Vector3(x + sign * 0.01f, (P2 + wallTop) / 2f, (zIn0 + zIn1) / 2f), new Vector3(0.02f, wallTop - P2, zIn1 - zIn0), wallMat, 0, false);
+            Box(name, new Vector3(x + sign * 0.01f, (floorY + wallTop) / 2f, (zIn0 + zIn1) / 2f), new Vector3(0.02f, wallTop - floorY, zIn1 - zIn0), wallMat, 0, false);
             Box(name + "Glow", new Vector3(x + sign * 0.01f, (wallTop + glowTop) / 2f, (zIn0 + zIn1) / 2f), new Vector3(0.02f, glowTop - wallTop, zIn1 - zIn0), redGlow, 0, false);
-            Box(name + "Base", new Vector3(x + sign * 0.035f, P2 + 0.06f, (zIn0 + zIn1) / 2f), new Vector3(0.03f, 0.12f, zIn1 - zIn0), baseboard, 0, false);
+            Box(name + "Base", new Vector3(x + sign * 0.035f, floorY + 0.06f, (zIn0 + zIn1) / 2f), new Vector3(0.03f, 0.12f, zIn1 - zIn0), baseboard, 0, false);
         }
         void WallZ(string name, float z, float sign, float x0, float x1, float y0)
         {
             if (x1 - x0 < 0.05f) return;
             Box(name, new Vector3((x0 + x1) / 2f, (y0 + wallTop) / 2f, z + sign * 0.01f), new Vector3(x1 - x0, wallTop - y0, 0.02f), wallMat, 0, false);
-            if (y0 <= P2 + 0.01f)
-                Box(name + "Base", new Vector3((x0 + x1) / 2f, P2 + 0.06f, z + sign * 0.035f), new Vector3(x1 - x0, 0.12f, 0.03f), baseboard, 0, false);
+            if (y0 <= floorY + 0.01f)
+                Box(name + "Base", new Vector3((x0 + x1) / 2f, floorY + 0.06f, z + sign * 0.035f), new Vector3(x1 - x0, 0.12f, 0.03f), baseboard, 0, false);
         }
 
         WallX("FoyerWallL", -halfW, 1f);
         WallX("FoyerWallR", halfW, -1f);
-        WallZ("FoyerWallBackL", zIn1, -1f, -halfW, doorX - 1.3f, P2);
-        WallZ("FoyerWallBackR", zIn1, -1f, doorX + 1.3f, halfW, P2);
-        WallZ("FoyerWallBackTop", zIn1, -1f, doorX - 1.3f, doorX + 1.3f, P2 + 3.2f);
+        WallZ("FoyerWallBackL", zIn1, -1f, -halfW, doorX - 1.3f, floorY);
+        WallZ("FoyerWallBackR", zIn1, -1f, doorX + 1.3f, halfW, floorY);
+        WallZ("FoyerWallBackTop", zIn1, -1f, doorX - 1.3f, doorX + 1.3f, floorY + 3.2f);
         Box("FoyerWallBackGlow", new Vector3(0f, (wallTop + glowTop) / 2f, zIn1 - 0.01f), new Vector3(BW, glowTop - wallTop, 0.02f), redGlow, 0, false);
-        WallZ("FoyerWallFrontL", zIn0, 1f, -halfW, HoleX0, P2);
-        WallZ("FoyerWallFrontR", zIn0, 1f, HoleX1, halfW, P2);
-        WallZ("FoyerWallFrontHole", zIn0, 1f, HoleX0, HoleX1, P2 + 0.2f);
+        WallZ("FoyerWallFrontL", zIn0, 1f, -halfW, HoleX0, floorY);
+        WallZ("FoyerWallFrontR", zIn0, 1f, HoleX1, halfW, floorY);
+        WallZ("FoyerWallFrontHole", zIn0, 1f, HoleX0, HoleX1, floorY + 0.2f);
         Box("FoyerWallFrontGlow", new Vector3(0f, (wallTop + glowTop) / 2f, zIn0 + 0.01f), new Vector3(BW, glowTop - wallTop, 0.02f), redGlow, 0, false);
         Box("FoyerCoveCeiling", new Vector3(0f, glowTop + 0.05f, (zIn0 + zIn1) / 2f), new Vector3(BW, 0.1f, zIn1 - zIn0), redGlow, 0, false);
 
@@ -1262,27 +1262,27 @@ internal static class CinemaMoon
                 Box("FoyerDownlight", new Vector3(x, ceilY - 0.012f, z), new Vector3(0.24f, 0.01f, 0.24f), bulb, 0, false);
             }
         }
-        GridLines("FoyerTileJoint", P2 + 0.005f, -halfW, halfW, zIn0, zIn1, 1f, 0.025f, M(new Color(0.2f, 0.17f, 0.18f)));
+        GridLines("FoyerTileJoint", floorY + 0.005f, -halfW, halfW, zIn0, zIn1, 1f, 0.025f, M(new Color(0.2f, 0.17f, 0.18f)));
         float runZ0 = -11.8f;
         float runZ1 = -9.8f;
-        Runner(-halfW + 0.2f, doorX + 1f, runZ0, runZ1, P2, true);
-        Runner(doorX - 1f, doorX + 1f, runZ1, zIn1 - 0.05f, P2, false);
+        Runner(-halfW + 0.2f, doorX + 1f, runZ0, runZ1, floorY, true);
+        Runner(doorX - 1f, doorX + 1f, runZ1, zIn1 - 0.05f, floorY, false);
 
         var glass = M(new Color(0.3f, 0.55f, 1f));
         for (int s = -1; s <= 1; s += 2)
         {
             float gx = doorX + s * 1.75f;
-            Box("DoorGlassFrame", new Vector3(gx, P2 + 1.55f, zIn1 - 0.03f), new Vector3(0.8f, 3.1f, 0.02f), baseboard, 0, false);
-            Box("DoorGlass", new Vector3(gx, P2 + 1.55f, zIn1 - 0.05f), new Vector3(0.6f, 2.9f, 0.02f), glass, 0, false);
+            Box("DoorGlassFrame", new Vector3(gx, floorY + 1.55f, zIn1 - 0.03f), new Vector3(0.8f, 3.1f, 0.02f), baseboard, 0, false);
+            Box("DoorGlass", new Vector3(gx, floorY + 1.55f, zIn1 - 0.05f), new Vector3(0.6f, 2.9f, 0.02f), glass, 0, false);
             for (int b = 1; b < 6; b++)
-                Box("DoorGlassBar", new Vector3(gx, P2 + 0.1f + b * 0.48f, zIn1 - 0.065f), new Vector3(0.6f, 0.04f, 0.01f), M(new Color(0.12f, 0.2f, 0.4f)), 0, false);
+                Box("DoorGlassBar", new Vector3(gx, floorY + 0.1f + b * 0.48f, zIn1 - 0.065f), new Vector3(0.6f, 0.04f, 0.01f), M(new Color(0.12f, 0.2f, 0.4f)), 0, false);
             for (int l = 0; l < 4; l++)
-                Box("FloorLed", new Vector3(doorX + s * (2.4f + l * 0.35f), P2 + 0.2f, zIn1 - 0.05f), new Vector3(0.06f, 0.06f, 0.02f), M(new Color(1f, 0.8f, 0.5f)), 0, false);
+                Box("FloorLed", new Vector3(doorX + s * (2.4f + l * 0.35f), floorY + 0.2f, zIn1 - 0.05f), new Vector3(0.06f, 0.06f, 0.02f), M(new Color(1f, 0.8f, 0.5f)), 0, false);
         }
         // 12 back, 8 front and 4 side posters take seeds 0..23. The lobby uses 24..28, so no two
         // posters share a seed.
         int seed = 0;
-        float posterY = P2 + 2.2f;
+        float posterY = floorY + 2.2f;
         foreach (float off in new[] { 3.6f, 7.1f, 10.6f, 14.1f, 17.6f, 21f })
             for (int s = -1; s <= 1; s += 2)
                 Poster(new Vector3(doorX + s * off, posterY, zIn1 - 0.02f), Vector3.back, wallColor, seed++);
@@ -1318,9 +1318,9 @@ internal static class CinemaMoon
         void CladZ(float x0, float x1)
         {
             if (x1 - x0 < 0.05f) return;
-            Box("WoodBack", new Vector3((x0 + x1) / 2f, (P + wallTop) / 2f, zb - 0.01f), new Vector3(x1 - x0, wallTop - P, 0.02f), woodWall, 0, false);
+            Box("WoodBack", new Vector3((x0 + x1) / 2f, (CabinFloor + wallTop) / 2f, zb - 0.01f), new Vector3(x1 - x0, wallTop - CabinFloor, 0.02f), woodWall, 0, false);
             for (float x = x0 + 1.2f; x < x1 - 0.1f; x += 1.2f)
-                Box("WoodGroove", new Vector3(x, (P + wallTop) / 2f, zb - 0.025f), new Vector3(0.04f, wallTop - P, 0.01f), groove, 0, false);
+                Box("WoodGroove", new Vector3(x, (CabinFloor + wallTop) / 2f, zb - 0.025f), new Vector3(0.04f, wallTop - CabinFloor, 0.01f), groove, 0, false);
         }
 
         float halfW = 22.5f;
@@ -1334,9 +1334,9 @@ internal static class CinemaMoon
         for (int s = -1; s <= 1; s += 2)
         {
             float x = s * (halfW - 0.01f);
-            Box("WoodSide", new Vector3(x, (P + wallTop) / 2f, (ZE + zb) / 2f), new Vector3(0.02f, wallTop - P, zb - ZE), woodWall, 0, false);
+            Box("WoodSide", new Vector3(x, (CabinFloor + wallTop) / 2f, (ZE + zb) / 2f), new Vector3(0.02f, wallTop - CabinFloor, zb - ZE), woodWall, 0, false);
             for (float z = -13.8f; z < zb - 0.1f; z += 1.2f)
-                Box("WoodGroove", new Vector3(x - s * 0.015f, (P + wallTop) / 2f, z), new Vector3(0.01f, wallTop - P, 0.04f), groove, 0, false);
+                Box("WoodGroove", new Vector3(x - s * 0.015f, (CabinFloor + wallTop) / 2f, z), new Vector3(0.01f, wallTop - CabinFloor, 0.04f), groove, 0, false);
         }
         Box("SoffitBack", new Vector3(0f, (wallTop + ceilY) / 2f, zb - 0.6f), new Vector3(BW, ceilY - wallTop, 1.2f), soffit, 0, false);
         Box("SoffitBackLed", new Vector3(0f, wallTop + 0.03f, zb - 1.23f), new Vector3(BW, 0.06f, 0.06f), led, 0, false);
@@ -1367,10 +1367,10 @@ internal static class CinemaMoon
         {
             float x = (i - 1.5f) * 11.25f;
             if (Mathf.Abs(x) < 3f) continue;
-            Box("PillarWood", new Vector3(x, (P + ceilY) / 2f, pillarZ), new Vector3(0.9f, ceilY - P, 0.9f), woodWall, 0, false);
+            Box("PillarWood", new Vector3(x, (CabinFloor + ceilY) / 2f, pillarZ), new Vector3(0.9f, ceilY - CabinFloor, 0.9f), woodWall, 0, false);
             for (int a = -1; a <= 1; a += 2)
                 for (int b = -1; b <= 1; b += 2)
-                    Box("PillarLed", new Vector3(x + a * 0.46f, (P + ceilY) / 2f, pillarZ + b * 0.46f), new Vector3(0.05f, ceilY - P, 0.05f), led, 0, false);
+                    Box("PillarLed", new Vector3(x + a * 0.46f, (CabinFloor + ceilY) / 2f, pillarZ + b * 0.46f), new Vector3(0.05f, ceilY - CabinFloor, 0.05f), led, 0, false);
         }
         // Ticket kiosks and the queue
         for (int i = 0; i < 4; i++)
@@ -1392,7 +1392,7 @@ internal static class CinemaMoon
                 Box("QueueBelt", new Vector3(qx + 0.75f, 2.45f, qz), new Vector3(1.45f, 0.06f, 0.02f), M(new Color(0.1f, 0.15f, 0.45f)), 0, false);
         }
         // Curved snack counter in the back right corner
-        var corner = new Vector3(halfW, P, zb);
+        var corner = new Vector3(halfW, CabinFloor, zb);
         for (int i = 0; i < 9; i++)
         {
             // Nine 10° segments from 180° to 270° around the back right corner, bulging into the
@@ -1425,10 +1425,10 @@ internal static class CinemaMoon
         }
         Box("MenuScreenSideFrame", new Vector3(halfW - 0.04f, 6.35f, zb - 2.9f), new Vector3(0.06f, 1.1f, 1.9f), kioskBody, 0, false);
         Box("MenuScreenSide", new Vector3(halfW - 0.08f, 6.35f, zb - 2.9f), new Vector3(0.02f, 0.95f, 1.75f), screen, 0, false);
-        Box("DisplayCase", new Vector3(7.5f, P + 1.2f, zb - 0.3f), new Vector3(1.6f, 2.4f, 0.55f), kioskBody, _roomLayer);
+        Box("DisplayCase", new Vector3(7.5f, CabinFloor + 1.2f, zb - 0.3f), new Vector3(1.6f, 2.4f, 0.55f), kioskBody, _roomLayer);
         Box("DisplayCaseGlow", new Vector3(7.5f, 2.85f, zb - 0.58f), new Vector3(1.35f, 2.1f, 0.02f), M(new Color(1f, 0.72f, 0.42f)), 0, false);
         for (int i = 1; i < 4; i++)
-            Box("DisplayShelf", new Vector3(7.5f, P + 0.2f + i * 0.52f, zb - 0.6f), new Vector3(1.35f, 0.04f, 0.02f), M(new Color(0.55f, 0.35f, 0.2f)), 0, false);
+            Box("DisplayShelf", new Vector3(7.5f, CabinFloor + 0.2f + i * 0.52f, zb - 0.6f), new Vector3(1.35f, 0.04f, 0.02f), M(new Color(0.55f, 0.35f, 0.2f)), 0, false);
         var woodColor = new Color(0.42f, 0.26f, 0.16f);
         Poster(new Vector3(-7.5f, 3.9f, zb - 0.04f), Vector3.back, woodColor, 24, false);
         for (int i = 0; i < 4; i++)
@@ -1482,7 +1482,7 @@ internal static class CinemaMoon
     {
         int layer = _roomLayer;
         // 11.1: top of the upper foyer floor and the head of the stairs.
-        float floorY = P + 9.5f;
+        float floorY = CabinFloor + 9.5f;
         float hallZ = 5f;
         float wallBase = 9.4f;
         float upperH = Top - wallBase;
@@ -1501,16 +1501,16 @@ internal static class CinemaMoon
         // Straight stairs along the entrance wall
         float run = StairX0 - StairX1;
         // Run 18 m and rise 9.5 m (1.6 up to 11.1) give a ≈27.8° slope and a ≈20.35 m flight.
-        float rise = floorY - P;
+        float rise = floorY - CabinFloor;
         float angle = Mathf.Atan2(rise, run) * Mathf.Rad2Deg;
         float len = Mathf.Sqrt(run * run + rise * rise);
         float stairZ = -13.85f;
         float midX = (StairX0 + StairX1) / 2f;
-        float midY = (P + floorY) / 2f;
+        float midY = (CabinFloor + floorY) / 2f;
         var euler = new Vector3(0f, 0f, -angle);
         var rot = Quaternion.Euler(euler);
         Vector3 down = rot * Vector3.down;
-        // 9.5 / 0.25 rounds to 38 steps, each 0.25 m high and ≈0.474 m deep. Changing P,
+        // 9.5 / 0.25 rounds to 38 steps, each 0.25 m high and ≈0.474 m deep. Changing CabinFloor,
         // StairX0/X1 or the floor height changes the count.
         int steps = Mathf.RoundToInt(rise / 0.25f);
         float stepRise = rise / steps;
@@ -1519,11 +1519,11 @@ internal static class CinemaMoon
         // half a step and sinking it 0.06 along its normal puts its surface near the step nosings.
         Box("StairSlope", new Vector3(midX, midY + stepRise / 2f, stairZ) + down * 0.06f, new Vector3(len + 0.2f, 0.12f, StairW), wood, layer, true, euler);
         Box("StairSlab", new Vector3(midX, midY, stairZ) + down * 0.45f, new Vector3(len, 0.4f, StairW), outside, 0, false, euler);
-        // Step i's top is P + i × stepRise, and it is centred half a run in from its lower edge; x
+        // Step i's top is CabinFloor + i × stepRise, and it is centred half a run in from its lower edge; x
         // decreases as it climbs toward the head at -21.
         for (int i = 1; i <= steps; i++)
         {
-            float top = P + i * stepRise;
+            float top = CabinFloor + i * stepRise;
             float x = StairX0 - (i - 0.5f) * stepRun;
             Box("Step" + i, new Vector3(x, top - 0.16f, stairZ), new Vector3(stepRun, 0.32f, StairW), i % 2 == 0 ? carpet : wood, 0, false);
         }
@@ -1549,16 +1549,16 @@ internal static class CinemaMoon
         float wallH = Top - Up;
         float leftW = ux - 1.3f - -22.5f;
         float rightW = 22.5f - (ux + 1.3f);
-        Box("UpperHallWallL", new Vector3(-22.5f + leftW / 2f, wallMidY, ZW), new Vector3(leftW, wallH, Base), lobbyWall, layer);
-        Box("UpperHallWallR", new Vector3(22.5f - rightW / 2f, wallMidY, ZW), new Vector3(rightW, wallH, Base), lobbyWall, layer);
-        Box("UpperDoorTop", new Vector3(ux, (floorY + 3.2f + Top) / 2f, ZW), new Vector3(2.6f, Top - floorY - 3.2f, Base), lobbyWall, layer);
+        Box("UpperHallWallL", new Vector3(-22.5f + leftW / 2f, wallMidY, ZW), new Vector3(leftW, wallH, WallThickness), lobbyWall, layer);
+        Box("UpperHallWallR", new Vector3(22.5f - rightW / 2f, wallMidY, ZW), new Vector3(rightW, wallH, WallThickness), lobbyWall, layer);
+        Box("UpperDoorTop", new Vector3(ux, (floorY + 3.2f + Top) / 2f, ZW), new Vector3(2.6f, Top - floorY - 3.2f, WallThickness), lobbyWall, layer);
         // Fills the gap under the hall 4 door from the hall floor (9.9) up to the foyer floor
         // (11.1). The hall's platform top is also 11.1, so the doorway is level.
-        Box("UpperDoorSill", new Vector3(ux, (Up + floorY) / 2f, ZW), new Vector3(2.6f, floorY - Up, Base), carpet, layer);
+        Box("UpperDoorSill", new Vector3(ux, (Up + floorY) / 2f, ZW), new Vector3(2.6f, floorY - Up, WallThickness), carpet, layer);
         Box("UpperDoorFrame", new Vector3(ux, floorY + 3.2f + 0.1f, -5.3f), new Vector3(3f, 0.2f, 0.06f), lobbyTrim, 0, false);
         Digit(upperHall + 1, new Vector3(ux, floorY + 3.2f + 1.3f, -5.34f), marquee, dark);
         for (int s = -1; s <= 1; s += 2)
-            Box("UpperPartition" + s, new Vector3(ux + s * HW / 2f, wallMidY, hallZ), new Vector3(Base, wallH, HD), lobbyWall, layer);
+            Box("UpperPartition" + s, new Vector3(ux + s * HW / 2f, wallMidY, hallZ), new Vector3(WallThickness, wallH, HD), lobbyWall, layer);
         BuildUpperFoyerDecor(ux, floorY);
     }
 
@@ -1577,7 +1577,7 @@ internal static class CinemaMoon
         float floor = 0.4f + HallY(hall);
         // Foyer floor level: 1.6 downstairs and 11.1 upstairs. The platform and desk stand at this
         // height, so you walk straight through the door onto them.
-        float top = P + HallY(hall);
+        float top = CabinFloor + HallY(hall);
         var panel = Colored(hall, new Color(0.28f, 0.04f, 0.06f));
         var border = Colored(hall, new Color(0.18f, 0.02f, 0.04f));
         var seat = Colored(hall, HallSeatColor(hall));
