@@ -89,8 +89,7 @@ namespace CinemaMod
                 writer.WriteValueSafe(kind);
                 writer.WriteValueSafe(idx);
                 writer.WriteValueSafe(on);
-                // 0UL is the server's client id.
-                nm.CustomMessagingManager.SendNamedMessage(Msg, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                nm.CustomMessagingManager.SendNamedMessage(Msg, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
             }
         }
 
@@ -119,7 +118,7 @@ namespace CinemaMod
                 return;
             ulong[] targets = onlyTo.HasValue
                 ? new[] { onlyTo.Value }
-                : nm.ConnectedClientsIds.Where(id => id != 0UL).ToArray();
+                : nm.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId).ToArray();
             if (targets.Length == 0)
                 return;
             using (var writer = new FastBufferWriter(16, Allocator.Temp))

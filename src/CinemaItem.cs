@@ -103,7 +103,7 @@ namespace CinemaMod
             BucketItem.toolTips = new[] { "Throw popcorn : [LMB]" };
             BucketItem.verticalOffset = 0.13f;
             BucketItem.restingRotation = Vector3.zero;
-            BucketItem.rotationOffset = new Vector3(0f, 0f, 0f);
+            BucketItem.rotationOffset = Vector3.zero;
             BucketItem.positionOffset = new Vector3(0f, 0.05f, 0.05f);
             BucketItem.itemIcon = MakeIcon();
             BucketItem.spawnPrefab = bucket;
@@ -179,7 +179,7 @@ namespace CinemaMod
             // Empty payload: the message name alone is the request.
             using (var writer = new FastBufferWriter(4, Allocator.Temp))
             {
-                nm.CustomMessagingManager.SendNamedMessage(Msg, 0UL, writer, NetworkDelivery.ReliableSequenced);
+                nm.CustomMessagingManager.SendNamedMessage(Msg, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
             }
         }
 

@@ -120,7 +120,7 @@ namespace CinemaMod
             if (CinemaLinks.Busy) status += "\n" + CinemaLinks.Status;
             // the other halls, so nobody can walk past one playing something and think nothing is on
             var others = new System.Text.StringBuilder();
-            for (int i = 0; i < 4; i++)
+            for (int i = 0; i < CinemaScreen.HallCount; i++)
             {
                 if (i == _hall) continue;
                 var s = CinemaScreen.Get(i);
@@ -212,8 +212,8 @@ namespace CinemaMod
             GUILayout.Label($"Lights: {Mathf.RoundToInt(_lightSlider * 100)}%", _label, GUILayout.Width(170));
             float before = _lightSlider;
             // The lowest level is 0.02 (shown as 2%), so "Dark" never reaches zero.
-            _lightSlider = GUILayout.HorizontalSlider(_lightSlider, 0.02f, 1f, GUILayout.Height(30));
-            if (GUILayout.Button("Dark", _button, GUILayout.Width(70)))  _lightSlider = 0.02f;
+            _lightSlider = GUILayout.HorizontalSlider(_lightSlider, CinemaMoon.MinLights, 1f, GUILayout.Height(30));
+            if (GUILayout.Button("Dark", _button, GUILayout.Width(70)))  _lightSlider = CinemaMoon.MinLights;
             if (GUILayout.Button("Full", _button, GUILayout.Width(70)))  _lightSlider = 1f;
             GUILayout.EndHorizontal();
 

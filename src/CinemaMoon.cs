@@ -1798,8 +1798,7 @@ internal static class CinemaMoon
         // One byte for the hall plus a 4-byte float: 5 bytes in an 8-byte buffer. The host reads
         // them in this order in OnLights.
         using var writer = new FastBufferWriter(8, Allocator.Temp);
-        byte h = (byte)hall;
-        writer.WriteValueSafe(h);
+        writer.WriteValueSafe((byte)hall);
         writer.WriteValueSafe(level);
         nm.CustomMessagingManager.SendNamedMessage(LightsMsg, NetworkManager.ServerClientId, writer, NetworkDelivery.ReliableSequenced);
     }
@@ -1811,13 +1810,11 @@ internal static class CinemaMoon
         if (nm == null || !nm.IsListening || !nm.IsServer) return;
         // Client id 0 is the host itself in Netcode for GameObjects, so it is left out; it already
         // applied the level. onlyTo sends the current level to one client.
-        ulong[] targets = onlyTo.HasValue ? new[] { onlyTo.Value } : nm.ConnectedClientsIds.Where(id => id != 0UL).ToArray();
+        ulong[] targets = onlyTo.HasValue ? new[] { onlyTo.Value } : nm.ConnectedClientsIds.Where(id => id != NetworkManager.ServerClientId).ToArray();
         if (targets.Length == 0) return;
         using var writer = new FastBufferWriter(8, Allocator.Temp);
-        byte h = (byte)hall;
-        writer.WriteValueSafe(h);
-        float level = LightLevelOf(hall);
-        writer.WriteValueSafe(level);
+        writer.WriteValueSafe((byte)hall);
+        writer.WriteValueSafe(LightLevelOf(hall));
         nm.CustomMessagingManager.SendNamedMessage(LightsMsg, targets, writer, NetworkDelivery.ReliableSequenced);
     }
 

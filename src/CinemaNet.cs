@@ -59,10 +59,8 @@ namespace CinemaMod
             }
 
             using FastBufferWriter w = new FastBufferWriter(16 + (file?.Length ?? 0), Allocator.Temp, ushort.MaxValue);
-            byte h = (byte)hall;
-            w.WriteValueSafe(h);
-            byte b = (byte)action;
-            w.WriteValueSafe(b);
+            w.WriteValueSafe((byte)hall);
+            w.WriteValueSafe((byte)action);
             w.WriteValueSafe(file ?? "");
             w.WriteValueSafe(value);
             Net.CustomMessagingManager.SendNamedMessage(RequestMsg, NetworkManager.ServerClientId, w, NetworkDelivery.Reliable);
@@ -87,7 +85,7 @@ namespace CinemaMod
                 if (sender == 0) return;
                 CinemaTransfer.SendCatalog(new[] { sender });
                 CinemaGlasses.Broadcast(sender);
-                for (int h = 0; h < 4; h++)
+                for (int h = 0; h < CinemaScreen.HallCount; h++)
                 {
                     CinemaMoon.BroadcastLights(h, sender);
                     CinemaScreen sc = CinemaScreen.Get(h);
@@ -137,8 +135,7 @@ namespace CinemaMod
         static void SendState(IReadOnlyList<ulong> targets, int hall, string file, bool playing, double position, double serverTime)
         {
             using FastBufferWriter w = new FastBufferWriter(64 + (file?.Length ?? 0), Allocator.Temp, ushort.MaxValue);
-            byte h = (byte)hall;
-            w.WriteValueSafe(h);
+            w.WriteValueSafe((byte)hall);
             w.WriteValueSafe(file ?? "");
             w.WriteValueSafe(playing);
             w.WriteValueSafe(position);

@@ -126,7 +126,7 @@ namespace CinemaMod
 
             GameObject goFill = new GameObject("CinemaSkyFill");
             goFill.transform.SetParent(root, true);
-            goFill.transform.rotation = Quaternion.LookRotation(Vector3.down + -moon * -0.6f);
+            goFill.transform.rotation = Quaternion.LookRotation(Vector3.down + moon * 0.6f);
             HDAdditionalLightData hdFill = goFill.AddHDLight(HDLightTypeAndShape.Directional);
             hdFill.SetIntensity(fixedLux * 0.3f, LightUnit.Lux);
             hdFill.SetColor(new Color(0.45f, 0.55f, 0.85f));
@@ -218,7 +218,7 @@ namespace CinemaMod
             Color[] tints =
             {
                 new Color(0.85f, 0.87f, 0.92f), new Color(0.65f, 0.75f, 1f),
-                new Color(1f, 0.88f, 0.7f), new Color(1f, 1f, 1f), new Color(0.42f, 0.45f, 0.55f),
+                new Color(1f, 0.88f, 0.7f), Color.white, new Color(0.42f, 0.45f, 0.55f),
             };
             foreach (var kv in groups)
                 MeshObject("Stars" + kv.Key, StarMesh(kv.Value, _radius * 0.97f), Flat(tints[kv.Key]));

@@ -53,7 +53,11 @@ namespace CinemaMod
         public static string[] HostCatalogNames { get; private set; } = new string[0];
         static string _lastCatalogSignature = "";
 
-        static readonly byte[] SendBuffer = new byte[16 * 1024];
+        /// <summary>
+        /// One shared buffer for all uploads. Its bytes are copied into the writer before the
+        /// next read.
+        /// </summary>
+        static readonly byte[] SendBuffer = new byte[ChunkSize];
         static int _lastTipPercent = -1;
 
         static readonly HashSet<string> Accepted = new HashSet<string>(System.StringComparer.OrdinalIgnoreCase);
@@ -520,9 +524,6 @@ namespace CinemaMod
             // Example: 256 KB gives 262,144 bytes, which is 16 chunks in flight. A window under 16
             // KB still lets one chunk out, since the check happens before sending.
             long limit = System.Math.Max(1, Plugin.TransferWindowKB.Value) * 1024L;
-            // One shared buffer for all uploads. Its bytes are copied into the writer before the
-            // next read.
-            byte[] buffer = SendBuffer;
 
             foreach (ulong id in Uploads.Keys.ToList())
             {
@@ -542,7 +543,7 @@ namespace CinemaMod
                 {
                     // Reads from Sent, whatever position the stream was last left at.
                     u.Stream.Position = u.Sent;
-                    int n = u.Stream.Read(buffer, 0, ChunkSize);
+                    int n = u.Stream.Read(SendBuffer, 0, ChunkSize);
                     if (n <= 0) break;
 
                     // The extra 512 bytes leave room for the name and the three numbers ahead of
@@ -551,11 +552,10 @@ namespace CinemaMod
                     {
                         writer.WriteValueSafe(u.Name);
                         writer.WriteValueSafe(u.Sent);
-                        long total = u.Stream.Length;
                         // The client compares this with the catalog size and refuses a mismatch.
-                        writer.WriteValueSafe(total);
+                        writer.WriteValueSafe(u.Stream.Length);
                         writer.WriteValueSafe(n);
-                        writer.WriteBytesSafe(buffer, n);
+                        writer.WriteBytesSafe(SendBuffer, n);
                         Net.CustomMessagingManager.SendNamedMessage(ChunkMsg, id, writer, NetworkDelivery.ReliableFragmentedSequenced);
                         u.Sent += n;
                     }
