@@ -234,10 +234,10 @@ public class CinemaScreen : MonoBehaviour
         // The frame spans z 0.02 to 0.10, behind the front picture at 0 and in front of the
         // flipped back picture at 0.12.
         frame.transform.localPosition = new Vector3(0f, 0f, 0.06f);
-        var frameMat = frame.GetComponent<Renderer>();
-        if (frameMat.material.HasProperty("_BaseColor"))
-            frameMat.material.SetColor("_BaseColor", new Color(0.03f, 0.03f, 0.03f));
-        frameMat.material.color = new Color(0.03f, 0.03f, 0.03f); // also the builtin fallback
+        var frameRenderer = frame.GetComponent<Renderer>();
+        if (frameRenderer.material.HasProperty("_BaseColor"))
+            frameRenderer.material.SetColor("_BaseColor", new Color(0.03f, 0.03f, 0.03f));
+        frameRenderer.material.color = new Color(0.03f, 0.03f, 0.03f); // also the builtin fallback
 
         // Picture plane
         var plane = GameObject.CreatePrimitive(PrimitiveType.Quad);
@@ -258,15 +258,15 @@ public class CinemaScreen : MonoBehaviour
 
         // A second plane at the back so the picture doesn't vanish when viewed
         // from behind.
-        var plane2 = GameObject.CreatePrimitive(PrimitiveType.Quad);
-        plane2.name = "PictureBack";
-        Destroy(plane2.GetComponent<Collider>());
-        plane2.transform.SetParent(transform, false);
-        plane2.transform.localPosition = new Vector3(0f, 0f, 0.12f);
-        plane2.transform.localEulerAngles = new Vector3(0f, 180f, 0f);
-        plane2.GetComponent<Renderer>().sharedMaterial = _material;
-        plane2.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
-        _surfaceBack = plane2.transform;
+        var planeBack = GameObject.CreatePrimitive(PrimitiveType.Quad);
+        planeBack.name = "PictureBack";
+        Destroy(planeBack.GetComponent<Collider>());
+        planeBack.transform.SetParent(transform, false);
+        planeBack.transform.localPosition = new Vector3(0f, 0f, 0.12f);
+        planeBack.transform.localEulerAngles = new Vector3(0f, 180f, 0f);
+        planeBack.GetComponent<Renderer>().sharedMaterial = _material;
+        planeBack.GetComponent<Renderer>().shadowCastingMode = UnityEngine.Rendering.ShadowCastingMode.Off;
+        _surfaceBack = planeBack.transform;
 
         SetAspect(16f / 9f);
 
@@ -446,8 +446,8 @@ public class CinemaScreen : MonoBehaviour
                 ClearTexture();
                 // Only a connected client that is not the server asks the host for the file. The
                 // server and offline play go straight to the missing-file tip.
-                bool host = NetworkManager.Singleton != null && !NetworkManager.Singleton.IsServer;
-                if (host && CinemaTransfer.HostCatalog.ContainsKey(CurrentFile))
+                bool client = NetworkManager.Singleton != null && !NetworkManager.Singleton.IsServer;
+                if (client && CinemaTransfer.HostCatalog.ContainsKey(CurrentFile))
                 {
                     if (!CinemaTransfer.MayDownload(CurrentFile))
                     {

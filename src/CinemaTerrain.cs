@@ -5,7 +5,6 @@ using UnityEngine.Rendering;
 using UnityEngine.Rendering.HighDefinition;
 using UnityEngine.SceneManagement;
 using Object = UnityEngine.Object;
-using HDM = UnityEngine.Rendering.HighDefinition.HDMaterial;
 
 namespace CinemaMod
 {
@@ -205,11 +204,11 @@ static class CinemaTerrain
 
         // Nothing is waiting to be switched back on.
         if (SolidColliders.Count == 0) return;
-        var docked = player != null && !player.isInHangarShipRoom && !player.isPlayerDead;
+        var outside = player != null && !player.isInHangarShipRoom && !player.isPlayerDead;
         // The first reason that holds wins: landed, then the local player outside the ship, then
         // 25 s since Build.
         var reason = start != null && start.shipHasLanded ? "ship landed"
-            : docked ? "player left the ship"
+            : outside ? "player left the ship"
             : (Time.realtimeSinceStartup - _builtTime) > 25f ? "timeout" : null;
         if (reason == null) return;
         Plugin.Log.LogInfo($"Theater ground solid again ({reason}), {SolidColliders.Count} colliders");
@@ -688,8 +687,8 @@ static class CinemaTerrain
             // further.
             freddy.transform.localPosition = new Vector3(-52f, topOfHill - 0.25f, 48f);   // local: off to one side of the lawn
             // He faces the road point at z = 30.
-            var toHouse = new Vector3(0f, 0f, 30f) - new Vector3(-52f, 0f, 48f);   // towards the road
-            freddy.transform.localRotation = Quaternion.LookRotation(toHouse.normalized, Vector3.up);
+            var toRoad = new Vector3(0f, 0f, 30f) - new Vector3(-52f, 0f, 48f);   // towards the road
+            freddy.transform.localRotation = Quaternion.LookRotation(toRoad.normalized, Vector3.up);
             // Scale 2.4 applies to the collider too: 1.1 × 2.4 × 0.7 becomes about 2.6 × 5.8 × 1.7
             // m.
             freddy.transform.localScale = Vector3.one * 2.4f;
@@ -724,89 +723,89 @@ static class CinemaTerrain
             Assets.Add(glassWarm);
             var glassCool = CinemaScreen.CreateFlatMaterial(new Color(0.25f, 0.6f, 1f));
             Assets.Add(glassCool);
-            var S = PrimitiveType.Sphere;
-            var C = PrimitiveType.Cylinder;
-            var Q = PrimitiveType.Cube;
+            var sphere = PrimitiveType.Sphere;
+            var cylinder = PrimitiveType.Cylinder;
+            var cube = PrimitiveType.Cube;
 
             // two legs: shin, knee, ankle, a rounded foot and three toes
             for (var side = -1; side <= 1; side += 2)
             {
                 var legX = side * 0.2f;
-                Part(C, new Vector3(legX, 0.78f, 0f), new Vector3(0.27f, 0.20f, 0.27f), brown); // shin
-                Part(S, new Vector3(legX, 0.56f, 0f),   new Vector3(0.24f, 0.12f, 0.24f), brown);
-                Part(C, new Vector3(legX, 0.34f, 0f),   new Vector3(0.24f, 0.20f, 0.24f), brown); // ankle
+                Part(cylinder, new Vector3(legX, 0.78f, 0f), new Vector3(0.27f, 0.20f, 0.27f), brown); // shin
+                Part(sphere, new Vector3(legX, 0.56f, 0f),   new Vector3(0.24f, 0.12f, 0.24f), brown);
+                Part(cylinder, new Vector3(legX, 0.34f, 0f),   new Vector3(0.24f, 0.20f, 0.24f), brown); // ankle
                 // rounded foot: a flattened sphere plus a toe bump
-                Part(S, new Vector3(legX, 0.09f, 0.08f), new Vector3(0.32f, 0.18f, 0.45f), brown);
+                Part(sphere, new Vector3(legX, 0.09f, 0.08f), new Vector3(0.32f, 0.18f, 0.45f), brown);
                 for (var p = -1; p <= 1; p++)
-                    Part(S, new Vector3(legX + p * 0.09f, 0.08f, 0.29f), new Vector3(0.11f, 0.11f, 0.10f), brown);
+                    Part(sphere, new Vector3(legX + p * 0.09f, 0.08f, 0.29f), new Vector3(0.11f, 0.11f, 0.10f), brown);
             }
 
             // torso + belly patch
-            Part(S, new Vector3(0f, 1.00f, 0f), new Vector3(0.62f, 0.32f, 0.42f), brown);
-            Part(S, new Vector3(0f, 1.42f, 0f), new Vector3(0.78f, 0.82f, 0.56f), brown);
-            Part(S, new Vector3(0f, 1.36f, 0.16f), new Vector3(0.50f, 0.62f, 0.30f), muzzle);
+            Part(sphere, new Vector3(0f, 1.00f, 0f), new Vector3(0.62f, 0.32f, 0.42f), brown);
+            Part(sphere, new Vector3(0f, 1.42f, 0f), new Vector3(0.78f, 0.82f, 0.56f), brown);
+            Part(sphere, new Vector3(0f, 1.36f, 0.16f), new Vector3(0.50f, 0.62f, 0.30f), muzzle);
 
             // bow tie: two tilted wings and a knot
-            Part(Q, new Vector3(-0.09f, 1.80f, 0.24f), new Vector3(0.16f, 0.12f, 0.05f), black,
+            Part(cube, new Vector3(-0.09f, 1.80f, 0.24f), new Vector3(0.16f, 0.12f, 0.05f), black,
                 euler: new Vector3(0f, 0f, 15f));
-            Part(Q, new Vector3(0.09f, 1.80f, 0.24f), new Vector3(0.16f, 0.12f, 0.05f), black,
+            Part(cube, new Vector3(0.09f, 1.80f, 0.24f), new Vector3(0.16f, 0.12f, 0.05f), black,
                 euler: new Vector3(0f, 0f, -15f));
-            Part(S, new Vector3(0f, 1.80f, 0.26f), new Vector3(0.07f, 0.07f, 0.05f), black);
+            Part(sphere, new Vector3(0f, 1.80f, 0.26f), new Vector3(0.07f, 0.07f, 0.05f), black);
 
             // left arm, hanging down
-            Part(S, new Vector3(-0.42f, 1.68f, 0f), new Vector3(0.26f, 0.26f, 0.26f), brown);   // shoulder
-            Part(C, new Vector3(-0.48f, 1.48f, 0.02f), new Vector3(0.20f, 0.17f, 0.20f), brown, new Vector3(0, 0, -12));
-            Part(C, new Vector3(-0.53f, 1.16f, 0.06f), new Vector3(0.18f, 0.16f, 0.18f), brown, new Vector3(-10, 0, -5));
-            Part(S, new Vector3(-0.55f, 0.95f, 0.10f), new Vector3(0.20f, 0.22f, 0.16f), brown);
+            Part(sphere, new Vector3(-0.42f, 1.68f, 0f), new Vector3(0.26f, 0.26f, 0.26f), brown);   // shoulder
+            Part(cylinder, new Vector3(-0.48f, 1.48f, 0.02f), new Vector3(0.20f, 0.17f, 0.20f), brown, new Vector3(0, 0, -12));
+            Part(cylinder, new Vector3(-0.53f, 1.16f, 0.06f), new Vector3(0.18f, 0.16f, 0.18f), brown, new Vector3(-10, 0, -5));
+            Part(sphere, new Vector3(-0.55f, 0.95f, 0.10f), new Vector3(0.20f, 0.22f, 0.16f), brown);
 
             // right arm, bent forward, holding a stick with a ball on top
-            Part(S, new Vector3(0.42f, 1.68f, 0f), new Vector3(0.26f, 0.26f, 0.26f), brown);
-            Part(C, new Vector3(0.5f, 1.5f, 0.04f), new Vector3(0.20f, 0.17f, 0.20f), brown, new Vector3(0, 0, 12));
-            Part(C, new Vector3(0.55f, 1.40f, 0.24f), new Vector3(0.18f, 0.17f, 0.18f), brown, new Vector3(70, 0, 0));
-            Part(S, new Vector3(0.55f, 1.42f, 0.44f), new Vector3(0.20f, 0.20f, 0.20f), brown);
-            Part(C, new Vector3(0.55f, 1.58f, 0.46f), new Vector3(0.06f, 0.13f, 0.06f), shoeRubber);
-            Part(S, new Vector3(0.55f, 1.73f, 0.46f), new Vector3(0.1f, 0.1f, 0.1f), shoePaint);
+            Part(sphere, new Vector3(0.42f, 1.68f, 0f), new Vector3(0.26f, 0.26f, 0.26f), brown);
+            Part(cylinder, new Vector3(0.5f, 1.5f, 0.04f), new Vector3(0.20f, 0.17f, 0.20f), brown, new Vector3(0, 0, 12));
+            Part(cylinder, new Vector3(0.55f, 1.40f, 0.24f), new Vector3(0.18f, 0.17f, 0.18f), brown, new Vector3(70, 0, 0));
+            Part(sphere, new Vector3(0.55f, 1.42f, 0.44f), new Vector3(0.20f, 0.20f, 0.20f), brown);
+            Part(cylinder, new Vector3(0.55f, 1.58f, 0.46f), new Vector3(0.06f, 0.13f, 0.06f), shoeRubber);
+            Part(sphere, new Vector3(0.55f, 1.73f, 0.46f), new Vector3(0.1f, 0.1f, 0.1f), shoePaint);
 
             // head, muzzle and chin
-            Part(S, new Vector3(0f, 2.08f, 0.02f), new Vector3(0.62f, 0.52f, 0.52f), brown);
-            Part(S, new Vector3(0f, 1.98f, 0.2f), new Vector3(0.42f, 0.24f, 0.3f), muzzle);
-            Part(S, new Vector3(0f, 1.84f, 0.1f), new Vector3(0.46f, 0.15f, 0.36f), muzzle);
+            Part(sphere, new Vector3(0f, 2.08f, 0.02f), new Vector3(0.62f, 0.52f, 0.52f), brown);
+            Part(sphere, new Vector3(0f, 1.98f, 0.2f), new Vector3(0.42f, 0.24f, 0.3f), muzzle);
+            Part(sphere, new Vector3(0f, 1.84f, 0.1f), new Vector3(0.46f, 0.15f, 0.36f), muzzle);
 
             // teeth, with one gap
             for (var tooth = -2; tooth <= 2; tooth++)
             {
                 // Tooth index 1 is skipped, which leaves the gap.
                 if (tooth == 1) continue;
-                Part(Q, new Vector3(tooth * 0.055f, 1.905f, 0.33f), new Vector3(0.045f, 0.05f, 0.03f), cream);
+                Part(cube, new Vector3(tooth * 0.055f, 1.905f, 0.33f), new Vector3(0.045f, 0.05f, 0.03f), cream);
             }
 
             // nose
-            Part(S, new Vector3(0f, 2.07f, 0.35f), new Vector3(0.12f, 0.07f, 0.07f), black);
+            Part(sphere, new Vector3(0f, 2.07f, 0.35f), new Vector3(0.12f, 0.07f, 0.07f), black);
 
             // whisker dots either side of the muzzle
             for (var row = 0; row < 3; row++)
                 for (var side = -1; side <= 1; side += 2)
-                    Part(S, new Vector3(side * (0.08f + row * 0.04f), 1.98f - row * 0.02f, 0.33f - row * 0.02f), new Vector3(0.02f, 0.02f, 0.02f), black);
+                    Part(sphere, new Vector3(side * (0.08f + row * 0.04f), 1.98f - row * 0.02f, 0.33f - row * 0.02f), new Vector3(0.02f, 0.02f, 0.02f), black);
 
             for (var side = -1; side <= 1; side += 2)
             {
                 // eyes with a glint, and brows
-                Part(S, new Vector3(side * 0.12f, 2.16f, 0.24f), new Vector3(0.11f, 0.09f, 0.06f), glassWarm);
-                Part(S, new Vector3(side * 0.115f, 2.155f, 0.27f), new Vector3(0.04f, 0.045f, 0.02f), glassCool);
-                Part(Q, new Vector3(side * 0.12f, 2.25f, 0.24f), new Vector3(0.14f, 0.025f, 0.03f), black, euler: new Vector3(0f, 0f, side * -12)); // brows
+                Part(sphere, new Vector3(side * 0.12f, 2.16f, 0.24f), new Vector3(0.11f, 0.09f, 0.06f), glassWarm);
+                Part(sphere, new Vector3(side * 0.115f, 2.155f, 0.27f), new Vector3(0.04f, 0.045f, 0.02f), glassCool);
+                Part(cube, new Vector3(side * 0.12f, 2.25f, 0.24f), new Vector3(0.14f, 0.025f, 0.03f), black, euler: new Vector3(0f, 0f, side * -12)); // brows
             }
 
             // ears, with a lighter inner patch
             for (var side = -1; side <= 1; side += 2)
             {
-                Part(S, new Vector3(side * 0.27f, 2.33f, 0f), new Vector3(0.17f, 0.17f, 0.07f), brown);
-                Part(S, new Vector3(side * 0.27f, 2.33f, 0.03f), new Vector3(0.10f, 0.10f, 0.03f), muzzle);
+                Part(sphere, new Vector3(side * 0.27f, 2.33f, 0f), new Vector3(0.17f, 0.17f, 0.07f), brown);
+                Part(sphere, new Vector3(side * 0.27f, 2.33f, 0.03f), new Vector3(0.10f, 0.10f, 0.03f), muzzle);
             }
 
             // hat: brim, crown and band
-            Part(C, new Vector3(0f, 2.33f, 0f), new Vector3(0.34f, 0.012f, 0.34f), black);
-            Part(C, new Vector3(0f, 2.45f, 0f), new Vector3(0.22f, 0.12f, 0.22f), black);
-            Part(C, new Vector3(0f, 2.37f, 0f), new Vector3(0.225f, 0.025f, 0.225f), bootBrown);
+            Part(cylinder, new Vector3(0f, 2.33f, 0f), new Vector3(0.34f, 0.012f, 0.34f), black);
+            Part(cylinder, new Vector3(0f, 2.45f, 0f), new Vector3(0.22f, 0.12f, 0.22f), black);
+            Part(cylinder, new Vector3(0f, 2.37f, 0f), new Vector3(0.225f, 0.025f, 0.225f), bootBrown);
 
             // his own glow: a soft blue point light in front of his face
             var glow = new GameObject("BearGlow");
@@ -842,7 +841,7 @@ static class CinemaTerrain
             if (mat.HasProperty("_Metallic")) mat.SetFloat("_Metallic", 0f);
             mat.color = c;
             // Validation failures are ignored, and the material is used as set.
-            try { HDM.ValidateMaterial(mat); } catch { }
+            try { HDMaterial.ValidateMaterial(mat); } catch { }
         }
         Assets.Add(mat);
         return mat;

@@ -23,8 +23,8 @@ namespace CinemaMod
                 go.transform.SetParent(parent, false);
                 go.transform.localPosition = localPos;
                 go.transform.localScale = size;
-                int ig = LayerMask.NameToLayer("InteractableObject");
-                if (ig >= 0) go.layer = ig;
+                int layer = LayerMask.NameToLayer("InteractableObject");
+                if (layer >= 0) go.layer = layer;
                 go.tag = "InteractTrigger";
 
                 InteractTrigger t = go.AddComponent<InteractTrigger>();
