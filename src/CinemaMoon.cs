@@ -401,7 +401,7 @@ internal static class CinemaMoon
                 // z = -27.5 is where the ramp meets the ground: the ramp is centred at -24.5 and
                 // runs 6 m.
                 if (!Ground(centre + rot * new Vector3(0f, 0f, -27.5f), groundY, mask, out float rampFoot)) continue;
-                // Cabin floor is at high + CabinFloor and the ground at the ramp foot is rampFoot, so the
+                // The cabin floor is at high + CabinFloor and the ground at the ramp foot is rampFoot, so the
                 // ramp drops their difference. Example: high 10.0, rampFoot 9.5 gives 1.6 + 0.5 =
                 // 2.1 m.
                 float drop = CabinFloor + (high - rampFoot);
@@ -490,7 +490,7 @@ internal static class CinemaMoon
         // the edges.
         Box("Foundation", new Vector3(0f, -2.9f, 0f), new Vector3(46f, CabinFloor + 4.6f, 31f), floorMat, layer);
         Box("HallFloor", new Vector3(0f, 0.3f, 5f), new Vector3(BW, 0.2f, HD), carpet, layer);
-        // The top at 1.6 equals CabinFloor, the cabin floor.
+        // The top at 1.6 is the cabin floor.
         Box("LobbyFloor", new Vector3(0f, 1f, -10f), new Vector3(BW, 1.2f, LD), Lobby(new Color(0.11f, 0.13f, 0.18f)), layer);
         SlabWithHole("Ceiling", 9.4f, 9.7f, -23f, 23f, -15.5f, 15.5f, ceiling, layer);
         float wallH = 9.4f;

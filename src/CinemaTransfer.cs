@@ -20,10 +20,6 @@ namespace CinemaMod
         const string DownloadMsg = "dradetix.cinemamod.download";
         const string ChunkMsg    = "dradetix.cinemamod.chunk";
         const string AckMsg      = "dradetix.cinemamod.ack";
-        /// <summary>
-        /// Must not exceed SendBuffer's length, because Tick reads up to ChunkSize bytes into that
-        /// buffer.
-        /// </summary>
         const int ChunkSize      = 16 * 1024;
 
         static NetworkManager Net => NetworkManager.Singleton;
